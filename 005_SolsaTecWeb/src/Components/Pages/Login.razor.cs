@@ -1,0 +1,5 @@
+namespace SolsaTec.Web.Components.Pages;
+
+public partial class Login
+{
+}
