@@ -20,7 +20,7 @@ public static class LicenseEvaluator
         // TermEnd is grace, otherwise Active. A Free plan has HardEnd equal to TermEnd, so it goes
         // straight from Active to Expired.
         var phase = now >= c.HardEnd ? LicensePhase.Expired
-            : now >= c.TermEnd ? LicensePhase.GracePeriod
+            : now >= c.TermEnd ? LicensePhase.Grace
             : LicensePhase.Active;
 
         // Token'da sınır şablonu boşsa plan kataloğundan türet.
