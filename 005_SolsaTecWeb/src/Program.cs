@@ -1,4 +1,3 @@
-using SolsaTec.Domain.Entities;
 using SolsaTec.Infrastructure;
 using SolsaTec.Infrastructure.Services;
 using SolsaTec.Web.Auth;
@@ -8,7 +7,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using SolsaTec.Web.Components;
-using SolsaTec.Web.Components.Account;
 using SolsaTec.Web.Services;
 
 public class Program
@@ -47,15 +45,14 @@ public class Program
 
         builder.Services.AddDbContextFactory<AppDbContext>(o =>
             o.UseSqlServer(builder.Configuration.GetConnectionString("DefaultConnection")));
+        builder.Services.Configure<MikroOptions>(builder.Configuration.GetSection(MikroOptions.SectionName));
+        builder.Services.Configure<LdapOptions>(builder.Configuration.GetSection(LdapOptions.SectionName));
         builder.Services.AddSingleton<MikroConnectionProvider>();
+        builder.Services.AddSingleton<IMikroConnectionProvider>(sp => sp.GetRequiredService<MikroConnectionProvider>());
         builder.Services.AddScoped<MikroCompanyService>();
-        builder.Services.AddScoped<DbSeeder>();
-        builder.Services.AddScoped<BackupService>();
-        builder.Services.AddScoped<SalesInvoicePostingService>();
-        builder.Services.AddScoped<PaymentPostingService>();
-        builder.Services.AddScoped<MusteriKapamaPostingService>();
-        builder.Services.AddScoped<CariSanalHesapOlusturmaService>();
-        builder.Services.AddScoped<MusteriKartiPostingService>();
+        builder.Services.AddScoped<MikroUserService>();
+        builder.Services.AddSingleton<TablePauseService>();
+        builder.Services.AddSingleton<ViolationService>();
         // Built by hand because it takes the database name and the RequireMikroSession flag as
         // plain values; the flag is read once here, so later option changes are not seen by this
         // singleton.
@@ -64,10 +61,7 @@ public class Program
             sp.GetRequiredService<IMikroConnectionProvider>(),
             appDatabase,
             sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<MikroOptions>>().Value.RequireMikroSession));
-        builder.Services.AddScoped<UserService>();
-        builder.Services.AddScoped<FeedbackService>();
-        builder.Services.AddScoped<AuditService>();
-        builder.Services.AddScoped<ErrorLogService>();
+        builder.Services.AddScoped<UserAdminService>();
         // Resolves the time zone once at first use; an unknown or blank App:TimeZone silently
         // keeps the machine's local zone instead of failing startup.
         builder.Services.AddSingleton<ClientClock>(sp =>
@@ -79,10 +73,10 @@ public class Program
             var tz = TimeZoneInfo.Local;
             if (!string.IsNullOrWhiteSpace(tzId) && TimeZoneInfo.TryFindSystemTimeZoneById(tzId, out var found))
                 tz = found;
-            return new ClientClock(tz);
+            return new ClientClock(tz, !ReferenceEquals(tz, TimeZoneInfo.Local));
         });
 
-        builder.Services.AddIdentityCore<User>(o =>
+        builder.Services.AddIdentityCore<AppUser>(o =>
         {
             // Password rules come from the Identity:Password section; keys missing there keep the
             // Identity defaults.
@@ -91,12 +85,12 @@ public class Program
             o.User.RequireUniqueEmail = false;
             o.Lockout.MaxFailedAccessAttempts = 5;
         })
-        .AddRoles<Role>()
+        .AddRoles<AppRole>()
         .AddEntityFrameworkStores<AppDbContext>()
         .AddSignInManager()
         .AddDefaultTokenProviders();
 
-        builder.Services.AddAuthentication()
+        builder.Services.AddAuthentication(IdentityConstants.ApplicationScheme)
             .AddIdentityCookies();
         builder.Services.ConfigureApplicationCookie(opts =>
         {
@@ -108,9 +102,9 @@ public class Program
         });
 
         builder.Services.AddAuthenticationCore();
-		builder.Services.AddScoped<SolsaTec.Web.Services.AuthSyncMiddleware>();
         builder.Services.AddControllersWithViews();
         builder.Services.AddAuthorization();
+        builder.Services.AddCascadingAuthenticationState();
 
         // The User-Agent carries the app version, e.g. "SolsaTec/" followed by
         // UpgradeService.AppVersion, on every call made through the "quanolor-auth" client.
@@ -138,11 +132,29 @@ public class Program
 
         var host = builder.Build();
 
+        // Bekleyen migration'lar ve ilk roller/yönetici; veritabanına ulaşılamazsa site yine açılır.
+        using (var scope = host.Services.CreateScope())
+        {
+            try
+            {
+                await using (var db = await scope.ServiceProvider.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
+                    await db.Database.MigrateAsync();
+                await SeedData.EnsureAsync(scope.ServiceProvider);
+            }
+            catch (Exception ex)
+            {
+                host.Logger.LogError(ex, "Uygulama veritabanı hazırlanamadı; site veritabanı olmadan açılıyor.");
+            }
+        }
+
         // Registered first so request logging sees every request that follows.
         host.UseSerilogRequestLogging();
         host.MapControllers();
 
+        host.UseAuthentication();
+        host.UseAuthorization();
         host.UseAntiforgery();
+        host.MapLoginEndpoints();
         host.MapStaticAssets();
         host.MapRazorComponents<App>()
             .AddInteractiveServerRenderMode();

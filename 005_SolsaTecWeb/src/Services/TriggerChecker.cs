@@ -98,10 +98,10 @@ public sealed class TriggerChecker
         await using var db = await _dbFactory.CreateDbContextAsync(ct);
 
         // Distinct collapses rules that share a company and table, so each trigger is inspected
-        // once however many SQL clauses point at it. A rule with no SQL clause yields no pair.
+        // once however many clauses point at it. A rule with no clause yields no pair.
         var pairs = await db.ControlRules
             .Where(r => r.IsActive)
-            .SelectMany(r => r.Clauses.Where(c => c.Validation == ValidationKind.Sql)
+            .SelectMany(r => r.Clauses
                 .Select(_ => new { r.CompanyCode, r.TableName }))
             .Distinct()
             .ToListAsync(ct);

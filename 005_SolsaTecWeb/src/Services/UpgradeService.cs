@@ -60,11 +60,11 @@ public sealed class UpgradeService
                 var views = await deployer.ListExtensionViewsAsync(ct);
                 var viewLines = views.Select(v => new ViewLine(v.Table, v.Exists)).OrderBy(v => v.Table, System.StringComparer.Ordinal).ToList();
 
-                companies.Add(new CompanyUpgrade(code, name, triggerLines, viewLines));
+                companies.Add(new CompanyUpgrade(code, name, triggerLines, viewLines, null));
             }
             catch (System.Exception ex) { companies.Add(new CompanyUpgrade(code, name, System.Array.Empty<TriggerLine>(), System.Array.Empty<ViewLine>(), ex.Message)); }
 
-        return new UpgradePlan(AppVersion, applied, pending, companies);
+        return new UpgradePlan(AppVersion, applied, pending, companies, null);
     }
 
     public async System.Threading.Tasks.Task<UpgradeOutcome> ApplyAsync(CancellationToken ct = default)
