@@ -52,7 +52,7 @@ public class ControlRule
     /// A rule with no clauses never counts as validated, even though All would be true on an empty
     /// set.
     /// </summary>
-    public bool IsValidated => Clauses.Count > 0 && Clauses.All(c => c.Validation == ValidationState.Valid);
+    public bool IsValidated => Clauses.Count > 0 && Clauses.All(c => c.Validation == ValidationState.Validated);
 
     public ICollection<ControlRuleClause> Clauses { get; set; } = [];
 }

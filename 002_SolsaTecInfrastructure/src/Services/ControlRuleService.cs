@@ -135,7 +135,7 @@ public sealed class ControlRuleService
             targetClause.LastCheckedAt = DateTime.UtcNow;
             targetClause.IsBroken = !result.Success;
             targetClause.BrokenReason = result.Error;
-            targetClause.Validation = result.Success ? ValidationState.Valid : ValidationState.Broken;
+            targetClause.Validation = result.Success ? ValidationState.Validated : ValidationState.Failed;
             // One broken clause deactivates the whole rule, even when the caller asked for it to
             // be active.
             if (!result.Success) target.IsActive = false;
@@ -292,7 +292,7 @@ public sealed class ControlRuleService
                 clause.LastCheckedAt = DateTime.UtcNow;
                 clause.IsBroken = !result.Success;
                 clause.BrokenReason = result.Error;
-                clause.Validation = result.Success ? ValidationState.Valid : ValidationState.Broken;
+                clause.Validation = result.Success ? ValidationState.Validated : ValidationState.Failed;
                 clause.LastElapsedMs = result.Validation?.ElapsedMs;
 
                 // Bozuk bir madde kuralın tamamını pasifleştirir.
@@ -306,6 +306,6 @@ public sealed class ControlRuleService
         }
         await db.SaveChangesAsync(ct);
         // Elapsed time is truncated to whole milliseconds.
-        return new HealthReport(rules.Count, rules.Count - issues.Count, issues, (long)(DateTime.UtcNow - started).TotalMilliseconds);
+        return new HealthReport(rules.Count, rules.Count - issues.Select(i => i.RuleId).Distinct().Count(), issues, (long)(DateTime.UtcNow - started).TotalMilliseconds);
     }
 }

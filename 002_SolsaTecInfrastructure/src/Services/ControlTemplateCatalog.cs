@@ -56,10 +56,10 @@ public static class ControlTemplateCatalog
         Add(list, "cari.iletisim", "CARI_HESAPLAR", "Cari kartta iletişim bilgileri zorunlu", "Cep telefonu ve e-posta adresi boş bırakılamaz.", false, null,
             Rule(Upsert, Every(NotEmpty("cari_CepTel")), "{Etiket} — cep telefonu boş bırakılamaz."),
             Rule(Upsert, Every(NotEmpty("cari_EMail")), "{Etiket} — e-posta adresi boş bırakılamaz."));
-        // Update only, because Unchanged compares against the stored value and a new record has
+        // Update only, because Untouched compares against the stored value and a new record has
         // none; this leaves the code free to set on insert.
         Add(list, "cari.muhkod", "CARI_HESAPLAR", "Muhasebe kodu değiştirilemez", "Kayıtlı cari kartın muhasebe koduna dokunulamaz; yalnızca yeni kayıtta verilir.", true, null,
-            Rule(RuleOperations.Update, Every(Leaf("cari_muh_kod", CompareOperator.Unchanged)), "{Etiket} — muhasebe kodu değiştirilemez."));
+            Rule(RuleOperations.Update, Every(Leaf("cari_muh_kod", CompareOperator.Untouched)), "{Etiket} — muhasebe kodu değiştirilemez."));
 
         // ── Stok ──────────────────────────────────────────────────────────
         Add(list, "stok.birim", "STOKLAR", "Stok birimi boş olamaz", "Stok kartında birim (sto_birim1_ad) dolu olmalı.", false, null,
@@ -70,9 +70,9 @@ public static class ControlTemplateCatalog
         // and "AB12" passes.
         Add(list, "stok.kod", "STOKLAR", "Stok kodu en az 4 karakter", "Kısa ve rastgele kodların önüne geçer.", false, null,
             Rule(Upsert, Every(LengthAtLeast("sto_kod", 4)), "{Etiket} — stok kodu en az 4 karakter olmalı."));
-        // GreaterThan 0 also rejects negative factors, not only zero.
+        // Greater 0 also rejects negative factors, not only zero.
         Add(list, "stok.katsayi", "STOKLAR", "Birim katsayısı sıfır olamaz", "Birim katsayısı sıfır olan stok hareketlerde yanlış miktar üretir.", false, null,
-            Rule(Upsert, Every(Number("sto_birim1_katsayi", CompareOperator.GreaterThan, 0)), "{Etiket} — birim katsayısı sıfırdan büyük olmalı."));
+            Rule(Upsert, Every(Number("sto_birim1_katsayi", CompareOperator.Greater, 0)), "{Etiket} — birim katsayısı sıfırdan büyük olmalı."));
 
         // ── Muhasebe ──────────────────────────────────────────────────────
         Add(list, "muh.isim", "MUHASEBE_HESAP_PLANI", "Hesap ismi boş olamaz", "Hesap planında isimsiz hesap açılamaz.", false, null,
@@ -97,27 +97,27 @@ public static class ControlTemplateCatalog
         Add(list, "dem.isim", "DEMIRBASLAR", "Demirbaş ismi boş olamaz", "Demirbaş kartı isimsiz kaydedilemez.", false, null,
             Rule(Upsert, Every(NotEmpty("dem_isim")), "{Etiket} — demirbaş ismi boş bırakılamaz."));
         Add(list, "dem.tutar", "DEMIRBASLAR", "Demirbaş tutarı sıfır olamaz", "Tutarı sıfır olan demirbaş amortisman hesabını bozar.", false, null,
-            Rule(Upsert, Every(Number("dem_tutar", CompareOperator.GreaterThan, 0)), "{Etiket} — demirbaş tutarı sıfırdan büyük olmalı."));
+            Rule(Upsert, Every(Number("dem_tutar", CompareOperator.Greater, 0)), "{Etiket} — demirbaş tutarı sıfırdan büyük olmalı."));
         Add(list, "dem.amortisman", "DEMIRBASLAR", "Amortisman oranı tanımlı olmalı", "Amortisman oranı sıfır olan demirbaş dönem sonunda hesaba girmez.", false, null,
-            Rule(Upsert, Every(Number("dem_amortoran", CompareOperator.GreaterThan, 0)), "{Etiket} — amortisman oranı sıfırdan büyük olmalı."));
+            Rule(Upsert, Every(Number("dem_amortoran", CompareOperator.Greater, 0)), "{Etiket} — amortisman oranı sıfırdan büyük olmalı."));
 
         // ── Cari teminat ──────────────────────────────────────────────────
         Add(list, "ct.tutar", "CARI_HESAP_TEMINATLARI", "Teminat tutarı sıfır olamaz", "Tutarı sıfır teminat kaydedilemez.", false, null,
-            Rule(Upsert, Every(Number("ct_tutari", CompareOperator.GreaterThan, 0)), "{Etiket} — teminat tutarı sıfırdan büyük olmalı."));
-        // This template checks only that a value is present, with IsNotNull; it does not check
+            Rule(Upsert, Every(Number("ct_tutari", CompareOperator.Greater, 0)), "{Etiket} — teminat tutarı sıfırdan büyük olmalı."));
+        // This template checks only that a value is present, with IsNotEmpty; it does not check
         // whether the date is valid.
         Add(list, "ct.vade", "CARI_HESAP_TEMINATLARI", "Teminat vadesi girilmelidir", "Vadesiz teminat takip raporuna girmez.", false, null,
-            Rule(Upsert, Every(Leaf("ct_vade", CompareOperator.IsNotNull)), "{Etiket} — teminat vadesi girilmelidir."));
+            Rule(Upsert, Every(Leaf("ct_vade", CompareOperator.IsNotEmpty)), "{Etiket} — teminat vadesi girilmelidir."));
 
         // ── İş emri ───────────────────────────────────────────────────────
         Add(list, "is.isim", "ISEMIRLERI", "İş emri ismi boş olamaz", "İsimsiz iş emri açılamaz.", false, null,
             Rule(Upsert, Every(NotEmpty("is_Ismi")), "{Etiket} — iş emri ismi boş bırakılamaz."));
         Add(list, "is.tarih", "ISEMIRLERI", "İş emrinde başlangıç tarihi zorunlu", "Başlangıç tarihi olmayan iş emri planlamaya girmez.", false, null,
-            Rule(Upsert, Every(Leaf("is_BaslangicTarihi", CompareOperator.IsNotNull)), "{Etiket} — başlangıç tarihi girilmelidir."));
+            Rule(Upsert, Every(Leaf("is_BaslangicTarihi", CompareOperator.IsNotEmpty)), "{Etiket} — başlangıç tarihi girilmelidir."));
 
         // ── Reçete / Rota / Merkezler ─────────────────────────────────────
         Add(list, "rec.miktar", "URUN_RECETELERI", "Reçetede ana miktar sıfır olamaz", "Ana miktarı sıfır olan reçete üretimde bölme hatası üretir.", false, null,
-            Rule(Upsert, Every(Number("rec_anamiktar", CompareOperator.GreaterThan, 0)), "{Etiket} — ana miktar sıfırdan büyük olmalı."));
+            Rule(Upsert, Every(Number("rec_anamiktar", CompareOperator.Greater, 0)), "{Etiket} — ana miktar sıfırdan büyük olmalı."));
         Add(list, "rota.opkod", "URUN_ROTALARI", "Rota satırında operasyon kodu zorunlu", "Operasyon kodu boş rota satırı kaydedilemez.", false, null,
             Rule(Upsert, Every(NotEmpty("URt_OpKod")), "{Etiket} — operasyon kodu boş bırakılamaz."));
         Add(list, "ism.aciklama", "IS_MERKEZLERI", "İş merkezi açıklaması boş olamaz", "İş merkezi açıklamasız kaydedilemez.", false, null,
@@ -149,7 +149,7 @@ public static class ControlTemplateCatalog
             Every(NotEmpty("Per_TcKimlikNo")),
             Rule(Upsert, Every(Length("Per_TcKimlikNo", 11)), "{Etiket} — TC kimlik numarası 11 haneli olmalı."));
         Add(list, "per.giris", "PERSONELLER", "Personelde işe giriş tarihi zorunlu", "İşe giriş tarihi olmayan personel bordroya girmez.", false, null,
-            Rule(Upsert, Every(Leaf("per_giris_tar", CompareOperator.IsNotNull)), "{Etiket} — işe giriş tarihi girilmelidir."));
+            Rule(Upsert, Every(Leaf("per_giris_tar", CompareOperator.IsNotEmpty)), "{Etiket} — işe giriş tarihi girilmelidir."));
         Add(list, "cper.adsoyad", "CARI_PERSONEL_TANIMLARI", "Cari personelde ad ve soyad zorunlu", "Ad ya da soyadı boş cari personel kaydedilemez.", false, null,
             Rule(Upsert, Every(NotEmpty("cari_per_adi"), NotEmpty("cari_per_soyadi")), "{Etiket} — ad ve soyad boş bırakılamaz."));
 
@@ -209,10 +209,10 @@ public static class ControlTemplateCatalog
     private static ConditionGroup Any(params ConditionNode[] children) => ConditionGroup.Any(children);
 
     /// <summary>
-    /// NotEmpty maps to IsNotNull. Whether an empty string counts as empty depends on how the
-    /// evaluator handles IsNotNull.
+    /// NotEmpty maps to IsNotEmpty. Whether an empty string counts as empty depends on how the
+    /// evaluator handles IsNotEmpty.
     /// </summary>
-    private static ConditionLeaf NotEmpty(string field) => ConditionLeaf.Of(field, CompareOperator.IsNotNull);
+    private static ConditionLeaf NotEmpty(string field) => ConditionLeaf.Of(field, CompareOperator.IsNotEmpty);
 
     private static ConditionLeaf Leaf(string field, CompareOperator op) => ConditionLeaf.Of(field, op);
 
@@ -223,7 +223,7 @@ public static class ControlTemplateCatalog
     /// Not called by any template in this catalog. The codes are wrapped as double literals.
     /// </summary>
     private static ConditionLeaf In(string field, params double[] codes) =>
-        ConditionLeaf.Of(field, CompareOperator.In, codes.Select(c => (ConditionValue)new LiteralValue(c)).ToArray());
+        ConditionLeaf.Of(field, CompareOperator.InList, codes.Select(c => (ConditionValue)new LiteralValue(c)).ToArray());
 
     private static ConditionLeaf Number(string field, CompareOperator op, double value) =>
         ConditionLeaf.Of(field, op, new ConditionValue[] { new LiteralValue(value) });
