@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
 using SolsaTec.Web.Components;
+using SolsaTec.Web.Licensing;
 using SolsaTec.Web.Services;
 
 public class Program
@@ -109,6 +110,12 @@ public class Program
         // The User-Agent carries the app version, e.g. "SolsaTec/" followed by
         // UpgradeService.AppVersion, on every call made through the "quanolor-auth" client.
         builder.Services.AddHttpClient("quanolor-auth", c => c.DefaultRequestHeaders.UserAgent.ParseAdd("SolsaTec/" + UpgradeService.AppVersion));
+        builder.Services.Configure<LicenseOptions>(builder.Configuration.GetSection(LicenseOptions.SectionName));
+        builder.Services.AddSingleton<LicenseClient>();
+        builder.Services.AddSingleton<InstallationIdentity>();
+        builder.Services.AddSingleton<LicenseManager>();
+        // Migrations and seed before serving, then the licence check and expiry on a timer.
+        builder.Services.AddHostedService<AppStartup>();
         builder.Services.AddSingleton<LocalAuthenticator>();
         // Registered through the concrete singleton so IAuthenticator and LocalAuthenticator
         // resolve to the same instance.
@@ -131,21 +138,6 @@ public class Program
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<TriggerChecker>>()));
 
         var host = builder.Build();
-
-        // Bekleyen migration'lar ve ilk roller/yönetici; veritabanına ulaşılamazsa site yine açılır.
-        using (var scope = host.Services.CreateScope())
-        {
-            try
-            {
-                await using (var db = await scope.ServiceProvider.GetRequiredService<IDbContextFactory<AppDbContext>>().CreateDbContextAsync())
-                    await db.Database.MigrateAsync();
-                await SeedData.EnsureAsync(scope.ServiceProvider);
-            }
-            catch (Exception ex)
-            {
-                host.Logger.LogError(ex, "Uygulama veritabanı hazırlanamadı; site veritabanı olmadan açılıyor.");
-            }
-        }
 
         // Registered first so request logging sees every request that follows.
         host.UseSerilogRequestLogging();

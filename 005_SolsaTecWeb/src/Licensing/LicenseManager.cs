@@ -293,7 +293,7 @@ public sealed class LicenseManager
         // twice.
         var snapshot = await this.GetAsync(force: true, ct);
         var core = snapshot.Core;
-        if (core is null || core.Kind != LicenseKind.Valid || core.Status!.Phase != LicensePhase.Write
+        if (core is null || core.Kind != LicenseKind.Valid || core.Status!.Phase != LicensePhase.Expired
             || core.Row.ControlsStoppedAt is not null)
             return 0;
 

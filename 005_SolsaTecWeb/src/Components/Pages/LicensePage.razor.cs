@@ -310,13 +310,13 @@ public class LicensePage : ComponentBase, IDisposable
                 {
                     b.AddContent(26, "bağ düştü");
                 }
-                else if (s.Phase == LicensePhase.HardLock)
+                else if (s.Phase == LicensePhase.Expired)
                 {
                     b.AddContent(27, "süresi doldu (");
                     b.AddContent(28, Local(s.HardEnd));
                     b.AddContent(29, ")");
                 }
-                else if (s.Phase == LicensePhase.InGrace)
+                else if (s.Phase == LicensePhase.Grace)
                 {
                     b.AddContent(30, "ek süre ");
                     b.AddContent(31, Local(s.HardEnd));
@@ -366,7 +366,7 @@ public class LicensePage : ComponentBase, IDisposable
         get
         {
             if (!L!.IsUsable) return "todo";
-            return L.Status!.Phase != LicensePhase.InGrace && !L.Status.RenewalWarning ? "ok" : "todo";
+            return L.Status!.Phase != LicensePhase.Grace && !L.Status.RenewalWarning ? "ok" : "todo";
         }
     }
 
@@ -382,9 +382,9 @@ public class LicensePage : ComponentBase, IDisposable
         _ when !L.Status!.MachineMatches || !L.Status.VknMatches => "Lisans bu kuruluma ait değil.",
         _ => L.Status.Phase switch
         {
-            LicensePhase.InGrace =>
+            LicensePhase.Grace =>
                 $"Dönem bitti, ek süredesiniz: kontroller {Local(L.Status.HardEnd)} tarihinde durur.",
-            LicensePhase.HardLock => "Lisans süresi doldu — kontroller durduruldu.",
+            LicensePhase.Expired => "Lisans süresi doldu — kontroller durduruldu.",
             _ when L.Status.RenewalWarning =>
                 $"Lisans {L.Status.DaysToTermEnd} gün sonra bitiyor.",
             _ => "Lisans geçerli.",
@@ -404,8 +404,8 @@ public class LicensePage : ComponentBase, IDisposable
         _ when !L.Status.VknMatches => "Vergi numarası değişmiş. Unvan değişikliği için bize ulaşın.",
         _ => L.Status.Phase switch
         {
-            LicensePhase.InGrace => "Yenileme kodunu girin; dönem kaldığı yerden devam eder, gün kaybı olmaz.",
-            LicensePhase.HardLock => "Tanımlar yerinde; yeni kod girilince kontroller aynen geri gelir. Devir dosyası her zaman indirilebilir.",
+            LicensePhase.Grace => "Yenileme kodunu girin; dönem kaldığı yerden devam eder, gün kaybı olmaz.",
+            LicensePhase.Expired => "Tanımlar yerinde; yeni kod girilince kontroller aynen geri gelir. Devir dosyası her zaman indirilebilir.",
             _ when L.Status.RenewalWarning => "Yenileme kodunu şimdi girebilirsiniz; yeni dönem mevcut bitişten başlar.",
             _ => "",
         },

@@ -50,9 +50,9 @@ public class LicenseGate : ComponentBase, IDisposable
         if (Banner is not null && !OnLicensePage)
         {
             builder.OpenElement(6, "div");
-            // HardWall takes the "grace" style; a plain renewal warning takes "warn", matching the
+            // Grace takes the "grace" style; a plain renewal warning takes "warn", matching the
             // order Banner checks them in.
-            builder.AddAttribute(7, "class", "fs-lic-banner " + (L.Status is { Phase: LicensePhase.HardWall } ? "grace" : "warn"));
+            builder.AddAttribute(7, "class", "fs-lic-banner " + (L.Status is { Phase: LicensePhase.Grace } ? "grace" : "warn"));
             builder.OpenElement(8, "span");
             builder.AddContent(9, Banner);
             builder.CloseElement();
@@ -102,8 +102,8 @@ public class LicenseGate : ComponentBase, IDisposable
         get
         {
             var s = L?.Status;
-            // HardWall is checked first, so it wins when a renewal warning is also set.
-            if (s is { Phase: LicensePhase.HardWall })
+            // Grace is checked first, so it wins when a renewal warning is also set.
+            if (s is { Phase: LicensePhase.Grace })
                 return $"Lisans dönemi bitti. Kontroller {s.HardEnd.ToLocalTime():dd.MM.yyyy} tarihinde durdurulacak — yenileme kodunu girin.";
             if (s is { RenewalWarning: true })
                 return $"Lisans {s.DaysToTermEnd} gün sonra bitiyor ({s.TermEnd.ToLocalTime():dd.MM.yyyy}).";
