@@ -54,6 +54,7 @@ public class Program
         builder.Services.AddScoped<MikroUserService>();
         builder.Services.AddSingleton<TablePauseService>();
         builder.Services.AddSingleton<ViolationService>();
+        builder.Services.AddSingleton<DashboardService>();
         // Built by hand because it takes the database name and the RequireMikroSession flag as
         // plain values; the flag is read once here, so later option changes are not seen by this
         // singleton.

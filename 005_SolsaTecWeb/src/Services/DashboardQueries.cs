@@ -26,3 +26,15 @@ public sealed record AttentionItem(
 	string CompanyCode,
 	ValidationState State,
 	string Reason);
+
+/// <summary>
+/// A table row of the breakdown: its controls and blocks, the companies that have controls on
+/// it and those of them where the table is paused.
+/// </summary>
+public sealed record TableSummary(
+	string TableName,
+	string DisplayName,
+	int Controls,
+	int Blocked,
+	IReadOnlyList<string> CompanyCodes,
+	IReadOnlyList<string> PausedCompanies);

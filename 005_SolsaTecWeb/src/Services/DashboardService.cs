@@ -82,17 +82,17 @@ public sealed class DashboardService
         var byCompany = rules.GroupBy(r => r.CompanyCode, StringComparer.Ordinal)
             .Select(g => new CompanySummary(
                 g.Key, "", g.Count(),
-                g.Count(r => r.IsActive && StateOf(r) == ValidationState.Ok),
-                g.Count(r => StateOf(r) == ValidationState.Broken),
-                g.Count(r => StateOf(r) == ValidationState.Undefined),
+                g.Count(r => r.IsActive && StateOf(r) == ValidationState.Validated),
+                g.Count(r => StateOf(r) == ValidationState.Failed),
+                g.Count(r => StateOf(r) == ValidationState.Pending),
                 g.Sum(r => r.Clauses.Sum(c => perClause.GetValueOrDefault(c.Id)))))
             .OrderByDescending(c => c.Blocked).ToList();
 
         // Active rules come first, then Broken before Undefined within each group. The reason
         // shown comes from the first broken clause, or null if there is none.
         var attention = rules
-            .Where(r => StateOf(r) != ValidationState.Ok)
-            .OrderByDescending(r => r.IsActive).ThenBy(r => StateOf(r) == ValidationState.Broken ? 0 : 1)
+            .Where(r => StateOf(r) != ValidationState.Validated)
+            .OrderByDescending(r => r.IsActive).ThenBy(r => StateOf(r) == ValidationState.Failed ? 0 : 1)
             .Select(r => new AttentionItem(
                 r.Id, r.Name, r.TableName, r.CompanyCode, StateOf(r),
                 r.Clauses.FirstOrDefault(c => c.IsBroken)?.BrokenReason))
@@ -102,17 +102,17 @@ public sealed class DashboardService
         var candidates = await _violations.ReadAsync(companyCode, false, 6, null, ct);
 
         return new DashboardData(
-            Controls: rules.Count(r => r.IsActive && StateOf(r) == ValidationState.Ok),
-            Pending: rules.Count(r => !r.IsActive),
-            Broken: rules.Count(r => r.IsActive && StateOf(r) != ValidationState.Ok),
-            BugunkuIhlal: trend[6],
-            ToplamKilitli: perClause.Values.Sum(),
-            SonGunTrendi: trend,
-            ByTable: byTable,
-            ByCompany: byCompany,
+            Running: rules.Count(r => r.IsActive && StateOf(r) == ValidationState.Validated),
+            Stopped: rules.Count(r => !r.IsActive),
+            Silent: rules.Count(r => r.IsActive && StateOf(r) != ValidationState.Validated),
+            BlockedToday: trend[6],
+            BlockedTotal: perClause.Values.Sum(),
+            Trend: trend,
+            Tables: byTable,
+            Companies: byCompany,
             Attention: attention,
-            ViolationCandidates: candidates,
-            Notes: notes);
+            Recent: candidates,
+            Failures: notes);
     }
 
     /// <summary>
@@ -128,9 +128,9 @@ public sealed class DashboardService
     /// </summary>
     private static ValidationState StateOf(ControlRule rule)
     {
-        if (rule.Clauses.Count == 0) return ValidationState.Undefined;
-        if (rule.Clauses.Any(c => c.Validation == ValidationState.Broken)) return ValidationState.Broken;
-        if (rule.Clauses.Any(c => c.Validation == ValidationState.Undefined)) return ValidationState.Undefined;
-        return ValidationState.Ok;
+        if (rule.Clauses.Count == 0) return ValidationState.Pending;
+        if (rule.Clauses.Any(c => c.Validation == ValidationState.Failed)) return ValidationState.Failed;
+        if (rule.Clauses.Any(c => c.Validation == ValidationState.Pending)) return ValidationState.Pending;
+        return ValidationState.Validated;
     }
 }

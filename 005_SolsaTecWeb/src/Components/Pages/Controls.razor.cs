@@ -447,23 +447,23 @@ public class Controls : ComponentBase
     }
 
     /// <summary>
-    /// Rolls clause results into one state. Any Failed wins, then any untried clause, and Passed
-    /// only when every clause passed. A rule with no clauses counts as untried. Example: Passed,
-    /// None, Failed gives Failed, while Passed, None gives None.
+    /// Rolls clause results into one state. Any Failed wins, then any untried clause, and Validated
+    /// only when every clause passed. A rule with no clauses counts as untried. Example: Validated,
+    /// Pending, Failed gives Failed, while Validated, Pending gives Pending.
     /// </summary>
     private static ValidationState StateSummary(Infrastructure.Entities.ControlRule r)
     {
-        if (r.Clauses.Count == 0) return ValidationState.None;
+        if (r.Clauses.Count == 0) return ValidationState.Pending;
         if (r.Clauses.Any(c => c.Validation == ValidationState.Failed)) return ValidationState.Failed;
-        if (r.Clauses.Any(c => c.Validation == ValidationState.None)) return ValidationState.None;
-        return ValidationState.Passed;
+        if (r.Clauses.Any(c => c.Validation == ValidationState.Pending)) return ValidationState.Pending;
+        return ValidationState.Validated;
     }
 
     private Services.TriggerIssue? TriggerIssueOf(Row row) => TriggerWatch.Last?.Issue(row.SirketKodu, row.Tablo);
 
     private static string ValidationLabel(ValidationState d) => d switch
     {
-        ValidationState.Passed => "Doğrulandı",
+        ValidationState.Validated => "Doğrulandı",
         ValidationState.Failed => "Doğrulanamadı",
         _ => "Denenmedi",
     };
@@ -475,7 +475,7 @@ public class Controls : ComponentBase
         // consulted only once validation passed. An issue with Missing false reads as an outdated
         // watcher, any other issue as no watcher.
         if (TableIsPaused(row)) return "Tablo durduruldu";
-        if (row.Dogrulama == ValidationState.Passed)
+        if (row.Dogrulama == ValidationState.Validated)
             return TriggerIssueOf(row) switch
             {
                 null => "Doğrulandı",
@@ -490,7 +490,7 @@ public class Controls : ComponentBase
     /// validation and no watcher issue; everything else is "wait".
     /// </summary>
     private string VerifyClass(Row row) => row.Dogrulama == ValidationState.Failed ? "bad"
-        : !TableIsPaused(row) && row.Dogrulama == ValidationState.Passed && TriggerIssueOf(row) is null ? "ok"
+        : !TableIsPaused(row) && row.Dogrulama == ValidationState.Validated && TriggerIssueOf(row) is null ? "ok"
         : "wait";
 
     /// <summary>
@@ -541,7 +541,7 @@ public class Controls : ComponentBase
 
     // Active rule that won't fire = "Sessiz".
     private bool Sessiz(Row row) => row.IsActive
-        && (row.Bozuk || row.Dogrulama != ValidationState.Passed
+        && (row.Bozuk || row.Dogrulama != ValidationState.Validated
             || TriggerIssueOf(row) is not null);
 
     private bool TableIsPaused(Row row) => PausedTables.Contains((row.SirketKodu, row.Tablo));
@@ -588,12 +588,12 @@ public class Controls : ComponentBase
         if (hedef.Count == 0) return;
 
         // This lists skipped controls; commit batch only with "will run" group.
-        var atlanan = calissin ? hedef.Count(r => r.Dogrulama != ValidationState.Passed) : 0;
+        var atlanan = calissin ? hedef.Count(r => r.Dogrulama != ValidationState.Validated) : 0;
         // Example: starting five selected idle rules where two are not Passed starts three. The
         // snackbar then reads "3 kontrol çalışıyor. 2 tanesi doğrulanmadığı için atlandı." as a
         // 4000 ms warning. If every target is skipped, the message begins "Değişen kontrol yok."
         // instead.
-        var yapilacak = calissin ? hedef.Where(r => r.Dogrulama == ValidationState.Passed).ToList() : hedef;
+        var yapilacak = calissin ? hedef.Where(r => r.Dogrulama == ValidationState.Validated).ToList() : hedef;
 
         Busy = true;
         try

@@ -382,7 +382,7 @@ public class Violations : ComponentBase
 
             // The period limit is applied by the service, so changing Donem needs a reload, while
             // Period and Search only filter the at most 200 rows already held in Records.
-            var rows = await ViolationLog.ReadAsync(SelectedCompany, latest: false, take: 200, from: DonemBaslangici);
+            var rows = await ViolationLog.ReadAsync(SelectedCompany, onlyErrors: false, take: 200, since: DonemBaslangici);
             Records = rows.ToList();
         }
         finally
