@@ -303,6 +303,12 @@ public sealed class ControlRuleService
                     issues.Add(new HealthIssue(rule.Id, ClauseName(rule, clause), rule.CompanyCode, rule.TableName,
                                                result.Error ?? "Bilinmeyen hata"));
             }
+
+            // Pasifleşen kuralın derlenmiş satırları da durur; tetik yalnızca CompiledRules.IsActive'e bakar.
+            var clauseIds = rule.Clauses.Select(c => c.Id).ToList();
+            if (!rule.IsActive)
+                foreach (var compiled in await db.CompiledRules.Where(c => clauseIds.Contains(c.Id)).ToListAsync(ct))
+                    compiled.IsActive = false;
         }
         await db.SaveChangesAsync(ct);
         // Elapsed time is truncated to whole milliseconds.
