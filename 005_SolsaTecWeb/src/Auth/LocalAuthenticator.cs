@@ -7,16 +7,17 @@ namespace SolsaTec.Web.Auth;
 /// Parolayı uygulama veritabanındaki Identity kaydına karşı doğrular; hatalı denemeler
 /// Identity'nin kilitleme ayarına sayılır.
 /// </summary>
-public sealed class LocalAuthenticator(IServiceScopeFactory scopes, ILogger<LocalAuthenticator> log) : IAuthenticator
+public sealed class LocalAuthenticator(IHttpContextAccessor http, ILogger<LocalAuthenticator> log) : IAuthenticator
 {
     private const string WrongCredentials = "Kullanıcı adı ya da parola hatalı.";
 
     public async Task<AuthResult> AuthenticateAsync(string userName, string password, CancellationToken ct = default)
     {
-        // Singleton; Identity's managers are scoped, so each attempt gets its own scope.
-        using var scope = scopes.CreateScope();
-        var users = scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
-        var signIn = scope.ServiceProvider.GetRequiredService<SignInManager<AppUser>>();
+        // Singleton; Identity's managers are scoped, so they come from the sign-in request, whose
+        // context then also tracks the user that the caller updates.
+        var services = http.HttpContext!.RequestServices;
+        var users = services.GetRequiredService<UserManager<AppUser>>();
+        var signIn = services.GetRequiredService<SignInManager<AppUser>>();
         try
         {
             var user = await users.FindByNameAsync(userName.Trim());

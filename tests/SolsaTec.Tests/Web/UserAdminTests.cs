@@ -1,0 +1,140 @@
+using Bunit;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using MudBlazor.Services;
+using SolsaTec.Infrastructure;
+using SolsaTec.Tests.Infrastructure;
+using SolsaTec.Web.Auth;
+using SolsaTec.Web.Services;
+using UsersPage = SolsaTec.Web.Components.Pages.Users;
+
+namespace SolsaTec.Tests.Web;
+
+/// UserAdminService over Identity on SQLite, registered as Program.cs does; the start seed gives roles and the one admin.
+public class UserAdminTests : IDisposable
+{
+    private readonly SqliteAppDb _db = new();
+    private readonly ServiceProvider _root;
+    private readonly IServiceScope _scope;
+
+    public UserAdminTests()
+    {
+        _root = AddUserAdmin(new ServiceCollection(), _db).BuildServiceProvider();
+        _scope = _root.CreateScope();
+        SeedData.EnsureAsync(_scope.ServiceProvider).GetAwaiter().GetResult();
+    }
+
+    public void Dispose()
+    {
+        _scope.Dispose();
+        _root.Dispose();
+        _db.Dispose();
+    }
+
+    private UserAdminService Service => _scope.ServiceProvider.GetRequiredService<UserAdminService>();
+    private UserManager<AppUser> Users => _scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
+
+    private static IServiceCollection AddUserAdmin(IServiceCollection services, SqliteAppDb db)
+    {
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Auth:Mode"] = "Local",
+            ["Identity:Password:RequiredLength"] = "4",
+            ["Identity:Password:RequireDigit"] = "false",
+            ["Identity:Password:RequireLowercase"] = "false",
+            ["Identity:Password:RequireUppercase"] = "false",
+            ["Identity:Password:RequireNonAlphanumeric"] = "false",
+        }).Build();
+        services.AddSingleton<IConfiguration>(config);
+        services.AddLogging();
+        services.AddDataProtection();
+        services.AddSingleton<IDbContextFactory<AppDbContext>>(db);
+        services.AddScoped(_ => db.CreateDbContext());
+        services.Configure<LdapOptions>(config.GetSection(LdapOptions.SectionName));
+        services.AddIdentityCore<AppUser>(o =>
+            {
+                config.GetSection("Identity:Password").Bind(o.Password);
+                o.User.RequireUniqueEmail = false;
+            })
+            .AddRoles<AppRole>()
+            .AddEntityFrameworkStores<AppDbContext>()
+            .AddDefaultTokenProviders();
+        services.AddScoped<UserAdminService>();
+        return services;
+    }
+
+    private async Task<Guid> IdOf(string userName) => (await Users.FindByNameAsync(userName))!.Id;
+
+    [Fact]
+    public async Task Create_then_list_shows_the_user_with_its_level()
+    {
+        Assert.Null(await Service.CreateAsync(" ayse ", "Ayşe", "ayse@example.com", AppRoles.Manager, true, "gizli"));
+
+        var row = Assert.Single(await Service.ListAsync(), r => r.UserName == "ayse");
+        Assert.Equal(("Ayşe", "ayse@example.com", AppRoles.Manager, true), (row.DisplayName, row.Email, row.Level, row.IsActive));
+        Assert.Equal(AppRoles.Admin, Assert.Single(await Service.ListAsync(), r => r.UserName == "admin").Level);
+    }
+
+    [Theory]
+    [InlineData("admin", "gizli", "'admin' kullanıcı adı zaten var.")]
+    [InlineData("yeni", null, "Parola zorunlu.")]
+    public async Task Create_refuses_a_duplicate_name_and_a_missing_password(string userName, string? password, string error)
+    {
+        Assert.Equal(error, await Service.CreateAsync(userName, "", null, AppRoles.User, true, password));
+        Assert.Single(await Service.ListAsync());
+    }
+
+    [Fact]
+    public async Task Update_from_admin_to_manager_reconciles_the_roles()
+    {
+        Assert.Null(await Service.CreateAsync("ayse", "Ayşe", null, AppRoles.Admin, true, "gizli"));
+        var id = await IdOf("ayse");
+        Assert.Equal([AppRoles.Admin, AppRoles.Manager], (await Users.GetRolesAsync((await Users.FindByIdAsync(id.ToString()))!)).Order());
+
+        Assert.Null(await Service.UpdateAsync(id, "Ayşe", null, AppRoles.Manager, true));
+
+        await using var db = _db.CreateDbContext();
+        var roles = await db.UserRoles.Where(ur => ur.UserId == id)
+            .Join(db.Roles, ur => ur.RoleId, r => r.Id, (_, r) => r.Name).ToListAsync();
+        Assert.Equal([AppRoles.Manager], roles);
+        Assert.Equal(AppRoles.Manager, Assert.Single(await Service.ListAsync(), r => r.Id == id).Level);
+    }
+
+    [Fact]
+    public async Task The_last_admin_can_be_neither_demoted_deactivated_nor_deleted()
+    {
+        var id = await IdOf("admin");
+        const string keep = "Sistemdeki tek yönetici bu kullanıcı; düzeyi düşürülemez ve pasife alınamaz.";
+
+        Assert.Equal(keep, await Service.UpdateAsync(id, "Yönetici", null, AppRoles.Manager, true));
+        Assert.Equal(keep, await Service.UpdateAsync(id, "Yönetici", null, AppRoles.Admin, false));
+        Assert.Equal("Sistemdeki tek yönetici silinemez.", await Service.DeleteAsync(id));
+
+        var row = Assert.Single(await Service.ListAsync());
+        Assert.Equal((AppRoles.Admin, true), (row.Level, row.IsActive));
+    }
+
+    [Fact]
+    public async Task Page_lists_a_created_user_and_shows_a_refusal()
+    {
+        Assert.Null(await Service.CreateAsync("ayse", "Ayşe Yılmaz", null, AppRoles.User, true, "gizli"));
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        AddUserAdmin(ctx.Services, _db);
+        ctx.Services.AddSingleton(new ClientClock(TimeZoneInfo.Utc, isFixed: true));
+        ctx.Render<MudPopoverProvider>(); // the form's MudSelect needs it
+
+        var page = ctx.Render<UsersPage>();
+        page.WaitForAssertion(() => Assert.Contains("Ayşe Yılmaz", page.Markup));
+
+        // admin is listed before ayse; open it, ask to delete, confirm.
+        page.FindAll("button").First(b => b.TextContent == "Düzenle").Click();
+        page.FindAll("button").Single(b => b.TextContent == "Sil").Click();
+        page.FindAll("button").Single(b => b.TextContent == "Evet, sil").Click();
+        page.WaitForAssertion(() => Assert.Contains("Sistemdeki tek yönetici silinemez.", page.Find(".fs-note.bad").TextContent));
+    }
+}
