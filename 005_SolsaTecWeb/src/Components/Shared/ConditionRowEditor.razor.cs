@@ -106,14 +106,14 @@ public class ConditionRowEditor : ComponentBase
                 builder.OpenComponent<MudSelect<string>>(34);
                 builder.AddComponentParameter(35, "SelectedValues", MultiSelect);
                 builder.AddComponentParameter(36, "SelectedValuesChanged",
-                    EventCallback.Factory.Create<IReadOnlyCollection<string>>(this, MultiChanged));
+                    EventCallback.Factory.Create<IEnumerable<string>>(this, MultiChanged));
                 builder.AddComponentParameter(37, "MultiSelection", true);
                 builder.AddComponentParameter(38, "Dense", true);
                 builder.AddComponentParameter(39, "Margin", Margin.Dense);
                 builder.AddComponentParameter(40, "Variant", Variant.Outlined);
                 builder.AddComponentParameter(41, "Placeholder", "seçin");
                 builder.AddComponentParameter(42, "MultiSelectionTextFunc",
-                    new Func<IReadOnlyList<string>, string>(s => s.Count.ToString() + " değer"));
+                    new Func<List<string>, string>(s => s.Count.ToString() + " değer"));
                 builder.AddComponentParameter(43, "ChildContent", (RenderFragment)(items =>
                 {
                     foreach (var codeOption in Selected.CodeList)
@@ -165,7 +165,7 @@ public class ConditionRowEditor : ComponentBase
                 }));
                 builder.CloseComponent();
             }
-            else if (Selected.Tip == ValueKind.Tarih && !Info.NumericValue)
+            else if (Selected.Tip == ValueKind.Date && !Info.NumericValue)
             {
                 builder.OpenComponent<MudDatePicker>(68);
                 builder.AddComponentParameter(69, "Date", AsDate(Row.Value1));
@@ -197,7 +197,7 @@ public class ConditionRowEditor : ComponentBase
             if (Info.ValueCount == 2)
             {
                 builder.AddMarkupContent(87, "<span class=\"fs-cond-and\">ile</span>");
-                if (Selected.Tip == ValueKind.Tarih && !Info.NumericValue)
+                if (Selected.Tip == ValueKind.Date && !Info.NumericValue)
                 {
                     builder.OpenComponent<MudDatePicker>(88);
                     builder.AddComponentParameter(89, "Date", AsDate(Row.Value2));
@@ -260,8 +260,8 @@ public class ConditionRowEditor : ComponentBase
 
     private string ValuelessHint => Row.Operator switch
     {
-        CompareOperator.IsNullOrEmpty => "eklemede boş, güncellemede değişmemiş",
-        CompareOperator.IsNotNullOrEmpty => "eklemede dolu, güncellemede değişmiş",
+        CompareOperator.Untouched => "eklemede boş, güncellemede değişmemiş",
+        CompareOperator.Touched => "eklemede dolu, güncellemede değişmiş",
         _ => "değer gerekmez",
     };
 
@@ -329,7 +329,7 @@ public class ConditionRowEditor : ComponentBase
 
     // Tarih alanında kutu bir takvim olur; değerler gg.aa.yyyy metni olarak saklanır.
     private static DateTime? AsDate(string? text)
-        => !string.IsNullOrWhiteSpace(text) && FieldValueParser.Parse(text, ValueKind.Tarih, false) is { Ok: true, Value: DateTime d }
+        => !string.IsNullOrWhiteSpace(text) && FieldValueParser.Parse(text, ValueKind.Date, false) is { Ok: true, Value: DateTime d }
             ? d
             : null;
 
@@ -365,10 +365,10 @@ public class ConditionRowEditor : ComponentBase
 
             return Selected?.Tip switch
             {
-                ValueKind.Sayi => Selected.Alan.IsInteger ? "tam sayı" : "1500,23",
-                ValueKind.Tarih => "gg.aa.yyyy",
-                ValueKind.Mantiksal => "Evet / Hayır",
-                ValueKind.Kimlik => "00000000-0000-0000-0000-000000000000",
+                ValueKind.Number => Selected.Alan.IsInteger ? "tam sayı" : "1500,23",
+                ValueKind.Date => "gg.aa.yyyy",
+                ValueKind.Boolean => "Evet / Hayır",
+                ValueKind.Guid => "00000000-0000-0000-0000-000000000000",
                 _ => "değer",
             };
         }

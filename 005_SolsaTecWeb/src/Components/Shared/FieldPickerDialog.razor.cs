@@ -105,7 +105,7 @@ public class FieldPickerDialog : ComponentBase
             RenderChip(c, 3, "system", "Sistem ", Count("system", null));
             // The view chip is added only when at least one field comes from a view. Otherwise it
             // would always show zero.
-            if (Fields.Any(a => a.Alan.Source == FieldSource.View))
+            if (Fields.Any(a => a.Alan.Source == FieldSource.ViewColumn))
                 RenderChip(c, 4, "view", "Görünüm ", Count("view", null));
         });
         b.AddContent(24, " ");
@@ -169,9 +169,9 @@ public class FieldPickerDialog : ComponentBase
         b.AddAttribute(13, "class", "fs-opt-tag");
         b.AddContent(14, field.TipAdi);
         b.CloseElement();
-        if (field.Group == FieldGroup.System)
+        if (field.Group == FieldGroup.Hidden)
             b.AddMarkupContent(15, "<span class=\"fs-opt-tag\">sistem</span>");
-        else if (field.Group == FieldGroup.Record)
+        else if (field.Group == FieldGroup.RecordInfo)
             b.AddMarkupContent(16, "<span class=\"fs-opt-tag\">kayıt bilgisi</span>");
         b.CloseElement();
         b.AddContent(17, " ");
@@ -260,10 +260,10 @@ public class FieldPickerDialog : ComponentBase
     /// </summary>
     private static bool InGroup(FieldOption a, string group) => group switch
     {
-        "business" => a.Alan.Source != FieldSource.View && a.Group == FieldGroup.Normal,
-        "record"   => a.Group == FieldGroup.Record,
-        "system"   => a.Group == FieldGroup.System,
-        "view"     => a.Alan.Source == FieldSource.View,
+        "business" => a.Alan.Source != FieldSource.ViewColumn && a.Group == FieldGroup.Normal,
+        "record"   => a.Group == FieldGroup.RecordInfo,
+        "system"   => a.Group == FieldGroup.Hidden,
+        "view"     => a.Alan.Source == FieldSource.ViewColumn,
         _          => true,
     };
 
@@ -278,7 +278,7 @@ public class FieldPickerDialog : ComponentBase
         "text"   => !a.HasCodeList && a.Tip == ValueKind.Text,
         "number" => !a.HasCodeList && a.Tip == ValueKind.Number,
         "date"   => a.Tip == ValueKind.Date,
-        "bool"   => a.Tip == ValueKind.Bool,
+        "bool"   => a.Tip == ValueKind.Boolean,
         _        => true,
     };
 
@@ -302,9 +302,9 @@ public class FieldPickerDialog : ComponentBase
     /// </summary>
     private List<FieldOption> Filtered => Fields
         .Where(a => InGroup(a, Group) && OfKind(a, Kind) && Matches(a))
-        .OrderBy(a => a.Group == FieldGroup.System ? 3
-                    : a.Group == FieldGroup.Record ? 2
-                    : a.Alan.Source == FieldSource.View ? 1 : 0)
+        .OrderBy(a => a.Group == FieldGroup.Hidden ? 3
+                    : a.Group == FieldGroup.RecordInfo ? 2
+                    : a.Alan.Source == FieldSource.ViewColumn ? 1 : 0)
         .ThenBy(a => a.Order)
         .ToList();
 

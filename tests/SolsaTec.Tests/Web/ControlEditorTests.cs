@@ -1,0 +1,157 @@
+using Bunit;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
+using MudBlazor;
+using MudBlazor.Services;
+using SolsaTec.Domain.Catalog;
+using SolsaTec.Domain.Rules;
+using SolsaTec.Infrastructure;
+using SolsaTec.Infrastructure.Entities;
+using SolsaTec.Infrastructure.Services;
+using SolsaTec.Tests.Infrastructure;
+using SolsaTec.Web.Components.Pages;
+using SolsaTec.Web.Licensing;
+using SolsaTec.Web.Models;
+using SolsaTec.Web.Services;
+
+namespace SolsaTec.Tests.Web;
+
+/// The editor page over the program's own services (SQLite app database, Mikro where nothing
+/// listens, no licence), and the row conversion the page saves and opens through.
+public class ControlEditorTests : IAsyncLifetime
+{
+    private readonly SqliteAppDb _db = new();
+    private readonly BunitContext _bunit = new();
+
+    public ControlEditorTests()
+    {
+        var mikro = new MikroConnectionProvider(Options.Create(new MikroOptions
+            { Server = "127.0.0.1,1", IntegratedSecurity = false, UserId = "sa", ConnectTimeoutSeconds = 1 }));
+        _bunit.Services.AddMudServices();
+        _bunit.Services.AddLogging();
+        _bunit.Services.AddHttpClient();
+        _bunit.Services.Configure<LicenseOptions>(o => o.ServerUrl = "http://127.0.0.1:1/");
+        _bunit.Services.AddSingleton<IDbContextFactory<AppDbContext>>(_db);
+        _bunit.Services.AddSingleton(mikro);
+        _bunit.Services.AddSingleton(new ControlRuleService(_db, mikro, "SolsaTec"));
+        _bunit.Services.AddSingleton<MikroCompanyService>();
+        _bunit.Services.AddSingleton<MikroUserService>();
+        _bunit.Services.AddSingleton<LicenseClient>();
+        _bunit.Services.AddSingleton<InstallationIdentity>();
+        _bunit.Services.AddSingleton<LicenseManager>();
+        _bunit.JSInterop.Mode = JSRuntimeMode.Loose;
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    // MudBlazor's services dispose only asynchronously.
+    public async Task DisposeAsync()
+    {
+        await _bunit.DisposeAsync();
+        _db.Dispose();
+    }
+
+    private IRenderedComponent<ControlEditor> Open(Guid? id)
+    {
+        _bunit.Render<MudPopoverProvider>();
+        var cut = _bunit.Render<ControlEditor>(p => p.Add(c => c.Id, id));
+        // Loading ends once every Mikro call has failed (Connect Timeout=1).
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll(".mud-progress-linear")), TimeSpan.FromSeconds(60));
+        return cut;
+    }
+
+    [Fact]
+    public async Task Opening_a_stored_control_shows_its_name_clause_messages_and_the_mikro_error()
+    {
+        var rule = new ControlRule
+        {
+            Name = "Cari unvanı", CompanyCode = "01", TableName = "CARI_HESAPLAR",
+            ScopeJson = ControlRuleService.Serialize(ConditionGroup.All(ConditionLeaf.Of("cari_kod", CompareOperator.IsNotEmpty))),
+        };
+        foreach (var (message, order) in new[] { ("Unvan boş olamaz", 0), ("Vergi no eksik", 1) })
+            rule.Clauses.Add(new ControlRuleClause
+            {
+                SortOrder = order, MessageTemplate = message,
+                AssertionJson = ControlRuleService.Serialize(ConditionGroup.All(ConditionLeaf.Of("cari_unvan1", CompareOperator.IsNotEmpty))),
+            });
+        await using (var db = _db.CreateDbContext())
+        {
+            db.ControlRules.Add(rule);
+            await db.SaveChangesAsync();
+        }
+
+        var cut = Open(rule.Id);
+
+        var inputs = cut.FindAll("input").Select(i => i.GetAttribute("value")).ToList();
+        Assert.Contains("Cari unvanı", inputs);
+        Assert.Contains("Unvan boş olamaz", inputs);
+        Assert.Contains("Vergi no eksik", inputs);
+        Assert.Contains(cut.FindAll(".fs-note.warn"), n => n.TextContent.StartsWith("Tablo okunamadı: "));
+    }
+
+    [Fact]
+    public async Task A_new_control_is_refused_with_the_licence_message_while_the_licence_is_locked()
+    {
+        await using var db = _db.CreateDbContext();
+        var before = await db.ControlRules.CountAsync();
+        var cut = Open(null);
+
+        cut.FindAll("button").Single(b => b.TextContent == "Kaydet").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("Lisans geçerli değil; yeni kontrol tanımlanamaz.",
+            cut.Find(".fs-note.bad").TextContent), TimeSpan.FromSeconds(30));
+        Assert.Equal(before, await db.ControlRules.CountAsync());
+    }
+
+    private static readonly IReadOnlyList<FieldOption> Fields = ConditionRows.Fields(new TableInfo
+    {
+        Name = "STOKLAR", DisplayName = "Stoklar", IdentityColumn = "sto_Guid",
+        Fields = new Dictionary<string, FieldInfo>
+        {
+            ["sto_kod"] = new() { Key = "sto_kod", DisplayName = "Kod", Kind = ValueKind.Text, Source = FieldSource.Column, SqlExpression = "sto_kod" },
+            ["sto_fiyat"] = new() { Key = "sto_fiyat", DisplayName = "Fiyat", Kind = ValueKind.Number, Source = FieldSource.Column, SqlExpression = "sto_fiyat" },
+            ["sto_tarih"] = new() { Key = "sto_tarih", DisplayName = "Tarih", Kind = ValueKind.Date, Source = FieldSource.Column, SqlExpression = "sto_tarih" },
+        },
+    });
+
+    [Theory]
+    [InlineData("sto_fiyat", CompareOperator.Equals, "1,500.23", false)]
+    [InlineData("sto_tarih", CompareOperator.Greater, "31.02.2024", false)]
+    [InlineData("sto_kod", CompareOperator.LengthAtLeast, "üç", true)]
+    public void A_value_that_does_not_parse_for_its_field_gives_the_parsers_message(string key, CompareOperator op, string text, bool numeric)
+    {
+        var row = new EditorRow { FieldKey = key, Operator = op, Value1 = text };
+        var errors = new Dictionary<EditorRow, string>();
+
+        var group = ConditionRows.ToGroup(GroupOperator.All, [row], Fields, errors);
+
+        Assert.Empty(group.Children);
+        Assert.Equal(FieldValueParser.Parse(text, Fields.Single(f => f.Key == key).Alan, numeric).Error, errors[row]);
+    }
+
+    [Fact]
+    public void Rows_become_the_json_of_the_equivalent_group_and_read_back_into_the_same_rows()
+    {
+        List<EditorRow> rows =
+        [
+            new() { FieldKey = "sto_fiyat", Operator = CompareOperator.Between, Value1 = "10", Value2 = "1500,23" },
+            new() { FieldKey = "sto_kod", Operator = CompareOperator.InList, List = "A, B" },
+            new() { FieldKey = "sto_tarih", Operator = CompareOperator.Equals, Value1 = "05.03.2024" },
+            new() { FieldKey = "sto_kod", Operator = CompareOperator.LengthAtLeast, Value1 = "3" },
+            new() { FieldKey = "sto_kod", Operator = CompareOperator.IsNotEmpty },
+        ];
+        var errors = new Dictionary<EditorRow, string>();
+
+        var json = ControlRuleService.Serialize(ConditionRows.ToGroup(GroupOperator.Any, rows, Fields, errors));
+
+        Assert.Empty(errors);
+        Assert.Equal(ControlRuleService.Serialize(ConditionGroup.Any(
+            ConditionLeaf.Of("sto_fiyat", CompareOperator.Between, new LiteralValue(10m), new LiteralValue(1500.23m)),
+            ConditionLeaf.Of("sto_kod", CompareOperator.InList, new LiteralValue("A"), new LiteralValue("B")),
+            ConditionLeaf.Of("sto_tarih", CompareOperator.Equals, new LiteralValue(new DateTime(2024, 3, 5))),
+            ConditionLeaf.Of("sto_kod", CompareOperator.LengthAtLeast, new LiteralValue(3m)),
+            ConditionLeaf.Of("sto_kod", CompareOperator.IsNotEmpty))), json);
+        Assert.Equivalent(rows, ConditionRows.FromGroup(ControlRuleService.Deserialize(json), Fields), strict: true);
+    }
+}
