@@ -134,7 +134,6 @@ public class UserAdminTests : IDisposable
         // admin is listed before ayse; open it, ask to delete, confirm.
         page.FindAll("button").First(b => b.TextContent == "Düzenle").Click();
         page.FindAll("button").Single(b => b.TextContent == "Sil").Click();
-        page.FindAll("button").Single(b => b.TextContent == "Evet, sil").Click();
         page.WaitForAssertion(() => Assert.Contains("Sistemdeki tek yönetici silinemez.", page.Find(".fs-note.bad").TextContent));
     }
 }

@@ -487,7 +487,6 @@ public class ControlEditor : ComponentBase
         RowErrors.Clear();
         Results = [];
         if (CompanyCode is null || TableName is null) { Show("Şirket ve tablo seçin."); return null; }
-        if (string.IsNullOrWhiteSpace(Name)) { Show("Kontrole bir ad verin."); return null; }
 
         var scope = ConditionRows.ToGroup(GroupOperator.All, Scope, Fields, RowErrors);
         var rule = new ControlRule

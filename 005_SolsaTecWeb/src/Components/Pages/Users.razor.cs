@@ -28,7 +28,6 @@ public class Users : ComponentBase
     private string Level = AppRoles.User;
     private bool IsActive = true;
     private string? Password;
-    private bool ConfirmDelete;
 
     // Son işlemin sonucu: servisin hata metni ya da başarı.
     private string? Message;
@@ -182,17 +181,7 @@ public class Users : ComponentBase
         if (EditingId is not null && !UserAdmin.LdapMode)
             b.AddContent(24, Button("fs-btn", "Parolayı ayarla", SetPasswordAsync));
         if (EditingId is not null)
-        {
-            if (ConfirmDelete)
-            {
-                b.AddMarkupContent(25, "<span>Kullanıcı kalıcı olarak silinsin mi?</span>");
-                b.AddContent(26, Button("fs-btn primary", "Evet, sil", DeleteAsync));
-            }
-            else
-            {
-                b.AddContent(27, Button("fs-btn", "Sil", () => { ConfirmDelete = true; return Task.CompletedTask; }));
-            }
-        }
+            b.AddContent(25, Button("fs-btn", "Sil", DeleteAsync));
         b.AddContent(28, Button("fs-btn", "Vazgeç", () => { FormOpen = false; return Task.CompletedTask; }));
         b.CloseElement();
 
@@ -245,7 +234,6 @@ public class Users : ComponentBase
     private void Open(UserRow? row)
     {
         FormOpen = true;
-        ConfirmDelete = false;
         EditingId = row?.Id;
         UserName = row?.UserName ?? "";
         DisplayName = row?.DisplayName ?? "";
@@ -274,7 +262,6 @@ public class Users : ComponentBase
         try
         {
             var error = await action();
-            ConfirmDelete = false;
             if (error != null)
             {
                 Show(error);
