@@ -100,9 +100,8 @@ public sealed class TriggerChecker
         // Distinct collapses rules that share a company and table, so each trigger is inspected
         // once however many clauses point at it. A rule with no clause yields no pair.
         var pairs = await db.ControlRules
-            .Where(r => r.IsActive)
-            .SelectMany(r => r.Clauses
-                .Select(_ => new { r.CompanyCode, r.TableName }))
+            .Where(r => r.IsActive && r.Clauses.Any())
+            .Select(r => new { r.CompanyCode, r.TableName })
             .Distinct()
             .ToListAsync(ct);
 
