@@ -139,6 +139,22 @@ public class OverviewTests(WebHost host) : IClassFixture<WebHost>
     }
 
     [Fact]
+    public async Task Overview_company_violations_and_upgrade_pages_open_with_the_mikro_server_unreachable()
+    {
+        await using var ctx = Bunit();
+        ctx.Render<MudPopoverProvider>();
+
+        foreach (var (page, title) in new (Bunit.IRenderedComponent<Microsoft.AspNetCore.Components.IComponent>, string)[]
+        {
+            (ctx.Render<Dashboard>(), "Genel bakış"),
+            (ctx.Render<CompanyView>(p => p.Add(c => c.Code, "C9")), "C9"),
+            (ctx.Render<Violations>(), "Engellenen işlemler"),
+            (ctx.Render<Upgrade>(), "Sürüm yükseltme"),
+        })
+            page.WaitForAssertion(() => Assert.Contains(title, page.Find("h1").TextContent), TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
     public async Task Template_picker_refuses_a_premium_template_without_a_licence_and_adds_nothing()
     {
         var premium = ControlTemplateCatalog.All.First(t => t.PremiumOnly);
