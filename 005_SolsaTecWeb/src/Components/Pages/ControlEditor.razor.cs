@@ -60,7 +60,6 @@ public class ControlEditor : ComponentBase
 
     private bool Loading = true;
     private bool Busy;
-    private bool ConfirmDelete;
     // Yükleme hataları (Mikro'ya ulaşılamaması gibi); son işlemin iletisi ayrı tutulur.
     private readonly List<string> Errors = [];
     private string? Message;
@@ -75,7 +74,6 @@ public class ControlEditor : ComponentBase
         RowErrors.Clear();
         Results = [];
         Message = null;
-        ConfirmDelete = false;
         Stored = Id is not null;
         RuleId = Id ?? Guid.NewGuid();
         Name = "";
@@ -163,17 +161,7 @@ public class ControlEditor : ComponentBase
         b.AddContent(12, Button("fs-btn", "SQL betiği", ShowScriptAsync));
         b.AddContent(13, Button("fs-btn primary", "Kaydet", SaveAsync));
         if (Stored)
-        {
-            if (ConfirmDelete)
-            {
-                b.AddMarkupContent(14, "<span>Kontrol kalıcı olarak silinsin mi?</span>");
-                b.AddContent(15, Button("fs-btn danger", "Evet, sil", DeleteAsync));
-            }
-            else
-            {
-                b.AddContent(16, Button("fs-btn", "Sil", () => { ConfirmDelete = true; return Task.CompletedTask; }));
-            }
-        }
+            b.AddContent(14, Button("fs-btn", "Sil", DeleteAsync));
         b.AddContent(17, Button("fs-btn", "Listeye dön", () => { Nav.NavigateTo("/controls"); return Task.CompletedTask; }));
         b.CloseElement();
         b.CloseElement();
@@ -560,7 +548,6 @@ public class ControlEditor : ComponentBase
 
     private Task DeleteAsync() => RunAsync(async () =>
     {
-        ConfirmDelete = false;
         await ControlRules.DeleteAsync(RuleId);
         Nav.NavigateTo("/controls");
     });
