@@ -56,7 +56,7 @@ public sealed class ControlRuleService
     private static string ClauseName(ControlRule rule, ControlRuleClause clause)
         => rule.Clauses.Count > 1 ? $"{rule.Name} · {clause.SortOrder + 1}" : rule.Name;
 
-    private static IEnumerable<string> Split(string? csv)
+    public static IEnumerable<string> Split(string? csv)
         => string.IsNullOrWhiteSpace(csv) ? [] : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     /// <summary>Maddelerin her birini ayrı ayrı test eder — hangisinin bozuk olduğu görünsün diye.</summary>

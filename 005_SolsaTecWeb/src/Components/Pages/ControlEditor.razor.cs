@@ -115,9 +115,9 @@ public class ControlEditor : ComponentBase
         CompanyCode = rule.CompanyCode;
         TableName = rule.TableName;
         UserScope = rule.UserScope;
-        UserNumbers = [.. Split(rule.UserNumbersCsv).Select(int.Parse)];
-        RoleNumbers = [.. Split(rule.RoleNumbersCsv).Select(int.Parse)];
-        IgnoredFields = [.. Split(rule.IgnoredFieldsCsv)];
+        UserNumbers = [.. ControlRuleService.Split(rule.UserNumbersCsv).Select(int.Parse)];
+        RoleNumbers = [.. ControlRuleService.Split(rule.RoleNumbersCsv).Select(int.Parse)];
+        IgnoredFields = [.. ControlRuleService.Split(rule.IgnoredFieldsCsv)];
         IsActive = rule.IsActive;
         AppliesWithoutMikroSession = rule.AppliesWithoutMikroSession;
         AppliesToSystemUser = rule.AppliesToSystemUser;
@@ -422,9 +422,6 @@ public class ControlEditor : ComponentBase
 
     private static RuleOperations Flag(RuleOperations operations, RuleOperations flag, bool on)
         => on ? operations | flag : operations & ~flag;
-
-    private static IEnumerable<string> Split(string? csv)
-        => (csv ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private static string? Csv<T>(IEnumerable<T> values) => string.Join(",", values) is { Length: > 0 } csv ? csv : null;
 
