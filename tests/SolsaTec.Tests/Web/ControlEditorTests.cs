@@ -1,56 +1,33 @@
 using Bunit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Options;
 using MudBlazor;
 using MudBlazor.Services;
 using SolsaTec.Domain.Catalog;
 using SolsaTec.Domain.Rules;
-using SolsaTec.Infrastructure;
 using SolsaTec.Infrastructure.Entities;
 using SolsaTec.Infrastructure.Services;
-using SolsaTec.Tests.Infrastructure;
 using SolsaTec.Web.Components.Pages;
-using SolsaTec.Web.Licensing;
 using SolsaTec.Web.Models;
-using SolsaTec.Web.Services;
 
 namespace SolsaTec.Tests.Web;
 
 /// The editor page over the program's own services (SQLite app database, Mikro where nothing
 /// listens, no licence), and the row conversion the page saves and opens through.
-public class ControlEditorTests : IAsyncLifetime
+public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLifetime
 {
-    private readonly SqliteAppDb _db = new();
     private readonly BunitContext _bunit = new();
 
-    public ControlEditorTests()
+    public Task InitializeAsync()
     {
-        var mikro = new MikroConnectionProvider(Options.Create(new MikroOptions
-            { Server = "127.0.0.1,1", IntegratedSecurity = false, UserId = "sa", ConnectTimeoutSeconds = 1 }));
         _bunit.Services.AddMudServices();
-        _bunit.Services.AddLogging();
-        _bunit.Services.AddHttpClient();
-        _bunit.Services.Configure<LicenseOptions>(o => o.ServerUrl = "http://127.0.0.1:1/");
-        _bunit.Services.AddSingleton<IDbContextFactory<AppDbContext>>(_db);
-        _bunit.Services.AddSingleton(mikro);
-        _bunit.Services.AddSingleton(new ControlRuleService(_db, mikro, "SolsaTec"));
-        _bunit.Services.AddSingleton<MikroCompanyService>();
-        _bunit.Services.AddSingleton<MikroUserService>();
-        _bunit.Services.AddSingleton<LicenseClient>();
-        _bunit.Services.AddSingleton<InstallationIdentity>();
-        _bunit.Services.AddSingleton<LicenseManager>();
+        _bunit.Services.AddFallbackServiceProvider(host.Services);
         _bunit.JSInterop.Mode = JSRuntimeMode.Loose;
+        return Task.CompletedTask;
     }
-
-    public Task InitializeAsync() => Task.CompletedTask;
 
     // MudBlazor's services dispose only asynchronously.
-    public async Task DisposeAsync()
-    {
-        await _bunit.DisposeAsync();
-        _db.Dispose();
-    }
+    public async Task DisposeAsync() => await _bunit.DisposeAsync();
 
     private IRenderedComponent<ControlEditor> Open(Guid? id)
     {
@@ -75,7 +52,7 @@ public class ControlEditorTests : IAsyncLifetime
                 SortOrder = order, MessageTemplate = message,
                 AssertionJson = ControlRuleService.Serialize(ConditionGroup.All(ConditionLeaf.Of("cari_unvan1", CompareOperator.IsNotEmpty))),
             });
-        await using (var db = _db.CreateDbContext())
+        await using (var db = host.Db())
         {
             db.ControlRules.Add(rule);
             await db.SaveChangesAsync();
@@ -93,7 +70,7 @@ public class ControlEditorTests : IAsyncLifetime
     [Fact]
     public async Task A_new_control_is_refused_with_the_licence_message_while_the_licence_is_locked()
     {
-        await using var db = _db.CreateDbContext();
+        await using var db = host.Db();
         var before = await db.ControlRules.CountAsync();
         var cut = Open(null);
 
