@@ -1,70 +1,37 @@
 using Bunit;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using MudBlazor.Services;
 using SolsaTec.Infrastructure;
-using SolsaTec.Tests.Infrastructure;
 using SolsaTec.Web.Auth;
 using SolsaTec.Web.Services;
 using UsersPage = SolsaTec.Web.Components.Pages.Users;
 
 namespace SolsaTec.Tests.Web;
 
-/// UserAdminService over Identity on SQLite, registered as Program.cs does; the start seed gives roles and the one admin.
-public class UserAdminTests : IDisposable
+/// UserAdminService over Identity on SQLite, in the program's own host; each test gets a fresh
+/// host, whose start seeds the roles and the one admin.
+public class UserAdminTests : IAsyncLifetime
 {
-    private readonly SqliteAppDb _db = new();
-    private readonly ServiceProvider _root;
-    private readonly IServiceScope _scope;
+    private readonly WebHost _host = new();
+    private IServiceScope _scope = null!;
 
-    public UserAdminTests()
+    public Task InitializeAsync()
     {
-        _root = AddUserAdmin(new ServiceCollection(), _db).BuildServiceProvider();
-        _scope = _root.CreateScope();
-        SeedData.EnsureAsync(_scope.ServiceProvider).GetAwaiter().GetResult();
+        _scope = _host.Services.CreateScope();
+        return Task.CompletedTask;
     }
 
-    public void Dispose()
+    public async Task DisposeAsync()
     {
         _scope.Dispose();
-        _root.Dispose();
-        _db.Dispose();
+        await _host.DisposeAsync();
     }
 
     private UserAdminService Service => _scope.ServiceProvider.GetRequiredService<UserAdminService>();
     private UserManager<AppUser> Users => _scope.ServiceProvider.GetRequiredService<UserManager<AppUser>>();
-
-    private static IServiceCollection AddUserAdmin(IServiceCollection services, SqliteAppDb db)
-    {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Auth:Mode"] = "Local",
-            ["Identity:Password:RequiredLength"] = "4",
-            ["Identity:Password:RequireDigit"] = "false",
-            ["Identity:Password:RequireLowercase"] = "false",
-            ["Identity:Password:RequireUppercase"] = "false",
-            ["Identity:Password:RequireNonAlphanumeric"] = "false",
-        }).Build();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddLogging();
-        services.AddDataProtection();
-        services.AddSingleton<IDbContextFactory<AppDbContext>>(db);
-        services.AddScoped(_ => db.CreateDbContext());
-        services.Configure<LdapOptions>(config.GetSection(LdapOptions.SectionName));
-        services.AddIdentityCore<AppUser>(o =>
-            {
-                config.GetSection("Identity:Password").Bind(o.Password);
-                o.User.RequireUniqueEmail = false;
-            })
-            .AddRoles<AppRole>()
-            .AddEntityFrameworkStores<AppDbContext>()
-            .AddDefaultTokenProviders();
-        services.AddScoped<UserAdminService>();
-        return services;
-    }
 
     private async Task<Guid> IdOf(string userName) => (await Users.FindByNameAsync(userName))!.Id;
 
@@ -96,7 +63,7 @@ public class UserAdminTests : IDisposable
 
         Assert.Null(await Service.UpdateAsync(id, "Ayşe", null, AppRoles.Manager, true));
 
-        await using var db = _db.CreateDbContext();
+        await using var db = _host.Db();
         var roles = await db.UserRoles.Where(ur => ur.UserId == id)
             .Join(db.Roles, ur => ur.RoleId, r => r.Id, (_, r) => r.Name).ToListAsync();
         Assert.Equal([AppRoles.Manager], roles);
@@ -124,14 +91,13 @@ public class UserAdminTests : IDisposable
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddMudServices();
-        AddUserAdmin(ctx.Services, _db);
-        ctx.Services.AddSingleton(new ClientClock(TimeZoneInfo.Utc, isFixed: true));
+        ctx.Services.AddFallbackServiceProvider(_host.Services);
         ctx.Render<MudPopoverProvider>(); // the form's MudSelect needs it
 
         var page = ctx.Render<UsersPage>();
         page.WaitForAssertion(() => Assert.Contains("Ayşe Yılmaz", page.Markup));
 
-        // admin is listed before ayse; open it, ask to delete, confirm.
+        // admin is listed before ayse; open it and delete it.
         page.FindAll("button").First(b => b.TextContent == "Düzenle").Click();
         page.FindAll("button").Single(b => b.TextContent == "Sil").Click();
         page.WaitForAssertion(() => Assert.Contains("Sistemdeki tek yönetici silinemez.", page.Find(".fs-note.bad").TextContent));
