@@ -140,15 +140,8 @@ public sealed class MikroCatalogReader(string connectionString)
     private static bool EndsWithAny(string column, string[] suffixes) =>
         suffixes.Any(s => column.EndsWith(s, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>The catalog's kind names, in English or in Turkish.</summary>
+    /// <summary>The catalog names a computed field's kind by its <see cref="ValueKind"/> name.</summary>
     private static ValueKind ComputedKind(string kind) =>
-        Enum.TryParse<ValueKind>(kind, true, out var k) ? k : kind.ToLowerInvariant() switch
-        {
-            "metin" => ValueKind.Text,
-            "sayi" or "sayı" => ValueKind.Number,
-            "tarih" => ValueKind.Date,
-            "mantiksal" or "mantıksal" or "bool" => ValueKind.Boolean,
-            "kimlik" => ValueKind.Guid,
-            _ => throw new CatalogException($"Katalogda bilinmeyen alan türü: '{kind}'."),
-        };
+        Enum.TryParse<ValueKind>(kind, true, out var k) ? k
+            : throw new CatalogException($"Katalogda bilinmeyen alan türü: '{kind}'.");
 }
