@@ -21,6 +21,8 @@ public class Program
         var appDatabase = builder.Configuration["App:Database"] ?? "SolsaTecDev";
 
         builder.Host.UseWindowsService(o => o.ServiceName = "SolsaTec");
+        // Serves the framework's and MudBlazor's files when run from the build output; published output has them in wwwroot.
+        builder.WebHost.UseStaticWebAssets();
 
         builder.Host.UseSerilog((context, config) => config
             .ReadFrom.Configuration(context.Configuration)

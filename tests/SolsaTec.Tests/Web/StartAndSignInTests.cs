@@ -70,4 +70,13 @@ public class StartAndSignInTests(WebHost host) : IClassFixture<WebHost>
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.EndsWith("/login?returnUrl=%2Fupgrade", response.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task Start_serves_the_framework_script_from_the_build_output()
+    {
+        using var client = Client();
+        var script = await client.GetAsync("/_framework/blazor.web.js");
+        Assert.Equal(HttpStatusCode.OK, script.StatusCode);
+        Assert.NotEmpty(await script.Content.ReadAsByteArrayAsync());
+    }
 }
