@@ -21,6 +21,13 @@ public static class ConditionRows
             Order = i,
         })];
 
+    /// <summary>
+    /// Güncellemede yok sayılabilen alanlar: yalnız tablonun kendi sütunları; derleyici hesaplanan ve
+    /// görünüm alanlarını kabul etmez.
+    /// </summary>
+    public static IReadOnlyList<FieldOption> Ignorable(IReadOnlyList<FieldOption> fields) =>
+        [.. fields.Where(f => f.Alan.Source == FieldSource.Column)];
+
     private static string KindName(ValueKind kind) => kind switch
     {
         ValueKind.Text => "metin",
@@ -49,7 +56,7 @@ public static class ConditionRows
 
     private static (ConditionLeaf? Leaf, string? Error) ToLeaf(EditorRow row, IReadOnlyList<FieldOption> fields)
     {
-        var field = fields.FirstOrDefault(f => f.Key == row.FieldKey);
+        var field = Find(fields, row.FieldKey);
         if (field is null)
             return (null, row.FieldKey is null ? "Alan seçin." : $"'{row.FieldKey}' alanı bu tabloda yok.");
 
@@ -63,6 +70,7 @@ public static class ConditionRows
             _ => [.. (row.List ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)],
         };
         if (info.ValueCount == -1 && texts.Length == 0) return (null, "En az bir değer girin.");
+        if (info.ValueCount > 0 && texts.Any(string.IsNullOrWhiteSpace)) return (null, "Bir değer girin.");
 
         var values = new List<ConditionValue>();
         foreach (var text in texts)
@@ -74,15 +82,23 @@ public static class ConditionRows
         return (new ConditionLeaf(field.Key, row.Operator, values), null);
     }
 
-    /// <summary>Kayıtlı grubun satırları; alanı bilinmeyen değer metin olarak yazılır.</summary>
+    /// <summary>
+    /// Kayıtlı grubun satırları; alanı bilinmeyen değer metin olarak yazılır. Anahtar, tablodaki
+    /// yazılışıyla satıra geçer.
+    /// </summary>
     public static List<EditorRow> FromGroup(ConditionGroup? group, IReadOnlyList<FieldOption> fields) =>
         group is null ? [] : [.. group.Children.OfType<ConditionLeaf>().Select(leaf =>
         {
             var info = OperatorCatalog.Describe(leaf.Operator);
-            var kind = fields.FirstOrDefault(f => f.Key == leaf.FieldKey)?.Tip ?? ValueKind.Text;
-            var texts = leaf.Values.Select(v => FieldValueParser.Format((v as LiteralValue)?.Value, kind, info.NumericValue)).ToList();
+            var field = Find(fields, leaf.FieldKey);
+            var key = field?.Key ?? leaf.FieldKey;
+            var texts = leaf.Values.Select(v => FieldValueParser.Format((v as LiteralValue)?.Value, field?.Tip ?? ValueKind.Text, info.NumericValue)).ToList();
             return info.ValueCount == -1
-                ? new EditorRow { FieldKey = leaf.FieldKey, Operator = leaf.Operator, List = string.Join(", ", texts) }
-                : new EditorRow { FieldKey = leaf.FieldKey, Operator = leaf.Operator, Value1 = texts.ElementAtOrDefault(0), Value2 = texts.ElementAtOrDefault(1) };
+                ? new EditorRow { FieldKey = key, Operator = leaf.Operator, List = string.Join(", ", texts) }
+                : new EditorRow { FieldKey = key, Operator = leaf.Operator, Value1 = texts.ElementAtOrDefault(0), Value2 = texts.ElementAtOrDefault(1) };
         })];
+
+    // Alan adları, SQL Server'da olduğu gibi büyük/küçük harf ayırmadan eşleşir.
+    private static FieldOption? Find(IReadOnlyList<FieldOption> fields, string? key) =>
+        fields.FirstOrDefault(f => string.Equals(f.Key, key, StringComparison.OrdinalIgnoreCase));
 }

@@ -1,4 +1,5 @@
 using Bunit;
+using Bunit.TestDoubles;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
@@ -8,6 +9,7 @@ using SolsaTec.Domain.Rules;
 using SolsaTec.Infrastructure.Entities;
 using SolsaTec.Infrastructure.Services;
 using SolsaTec.Web.Components.Pages;
+using SolsaTec.Web.Components.Shared;
 using SolsaTec.Web.Models;
 
 namespace SolsaTec.Tests.Web;
@@ -17,12 +19,16 @@ namespace SolsaTec.Tests.Web;
 public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLifetime
 {
     private readonly BunitContext _bunit = new();
+    private BunitAuthorizationContext _auth = null!;
 
     public Task InitializeAsync()
     {
         _bunit.Services.AddMudServices();
         _bunit.Services.AddFallbackServiceProvider(host.Services);
         _bunit.JSInterop.Mode = JSRuntimeMode.Loose;
+        _auth = _bunit.AddAuthorization();
+        _auth.SetAuthorized("yonetici");
+        _auth.SetRoles("Manager");
         return Task.CompletedTask;
     }
 
@@ -38,8 +44,7 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
         return cut;
     }
 
-    [Fact]
-    public async Task Opening_a_stored_control_shows_its_name_clause_messages_and_the_mikro_error()
+    private async Task<ControlRule> StoreAsync()
     {
         var rule = new ControlRule
         {
@@ -57,8 +62,13 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
             db.ControlRules.Add(rule);
             await db.SaveChangesAsync();
         }
+        return rule;
+    }
 
-        var cut = Open(rule.Id);
+    [Fact]
+    public async Task Opening_a_stored_control_shows_its_name_clause_messages_and_the_mikro_error()
+    {
+        var cut = Open((await StoreAsync()).Id);
 
         var inputs = cut.FindAll("input").Select(i => i.GetAttribute("value")).ToList();
         Assert.Contains("Cari unvanı", inputs);
@@ -79,6 +89,19 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
         cut.WaitForAssertion(() => Assert.Contains("Lisans geçerli değil; yeni kontrol tanımlanamaz.",
             cut.Find(".fs-note.bad").TextContent), TimeSpan.FromSeconds(30));
         Assert.Equal(before, await db.ControlRules.CountAsync());
+    }
+
+    [Fact]
+    public async Task A_user_below_manager_views_a_control_without_save_delete_or_new_clause()
+    {
+        _auth.SetRoles("User");
+        var cut = Open((await StoreAsync()).Id);
+
+        var buttons = cut.FindAll("button").Select(b => b.TextContent).ToList();
+        Assert.Contains("Doğrula", buttons);
+        Assert.DoesNotContain("Kaydet", buttons);
+        Assert.DoesNotContain("Sil", buttons);
+        Assert.DoesNotContain("Madde ekle", buttons);
     }
 
     private static readonly IReadOnlyList<FieldOption> Fields = ConditionRows.Fields(new TableInfo
@@ -130,5 +153,59 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
             ConditionLeaf.Of("sto_kod", CompareOperator.LengthAtLeast, new LiteralValue(3m)),
             ConditionLeaf.Of("sto_kod", CompareOperator.IsNotEmpty))), json);
         Assert.Equivalent(rows, ConditionRows.FromGroup(ControlRuleService.Deserialize(json), Fields), strict: true);
+    }
+
+    [Fact]
+    public void A_blank_value_where_the_operator_needs_one_is_a_row_error_and_no_condition()
+    {
+        EditorRow equals = new() { FieldKey = "sto_kod", Operator = CompareOperator.Equals, Value1 = "" };
+        EditorRow between = new() { FieldKey = "sto_fiyat", Operator = CompareOperator.Between, Value1 = "10", Value2 = " " };
+        var errors = new Dictionary<EditorRow, string>();
+
+        var group = ConditionRows.ToGroup(GroupOperator.All, [equals, between], Fields, errors);
+
+        Assert.Empty(group.Children);
+        Assert.Equal("Bir değer girin.", errors[equals]);
+        Assert.Equal("Bir değer girin.", errors[between]);
+    }
+
+    [Fact]
+    public void A_stored_key_in_other_case_opens_on_the_tables_field_and_saves_with_its_spelling()
+    {
+        var fields = ConditionRows.Fields(new TableInfo
+        {
+            Name = "PERSONELLER", DisplayName = "Personeller", IdentityColumn = "Per_Guid",
+            Fields = new Dictionary<string, FieldInfo>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["Per_TCKimlikNo"] = new() { Key = "Per_TCKimlikNo", DisplayName = "TC kimlik no", Kind = ValueKind.Text, Source = FieldSource.Column, SqlExpression = "Per_TCKimlikNo" },
+            },
+        });
+
+        var row = Assert.Single(ConditionRows.FromGroup(ConditionGroup.All(ConditionLeaf.Of("Per_TcKimlikNo", CompareOperator.IsNotEmpty)), fields));
+        _bunit.Render<MudPopoverProvider>();
+        var editor = _bunit.Render<ConditionRowEditor>(p => p
+            .Add(c => c.Row, row).Add(c => c.Fields, fields).Add(c => c.TableName, "PERSONELLER"));
+        var errors = new Dictionary<EditorRow, string>();
+
+        Assert.Equal("TC kimlik no", editor.Find(".fs-cond-name").TextContent);
+        Assert.Equal("Per_TCKimlikNo", ((ConditionLeaf)ConditionRows.ToGroup(GroupOperator.All, [row], fields, errors).Children.Single()).FieldKey);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void Only_the_tables_own_columns_are_offered_as_ignored_fields()
+    {
+        var fields = ConditionRows.Fields(new TableInfo
+        {
+            Name = "STOKLAR", DisplayName = "Stoklar", IdentityColumn = "sto_Guid",
+            Fields = new Dictionary<string, FieldInfo>
+            {
+                ["sto_kod"] = new() { Key = "sto_kod", DisplayName = "Kod", Kind = ValueKind.Text, Source = FieldSource.Column, SqlExpression = "sto_kod", Ordinal = 1 },
+                ["sto_bakiye"] = new() { Key = "sto_bakiye", DisplayName = "Bakiye", Kind = ValueKind.Number, Source = FieldSource.Computed, SqlExpression = "0" },
+                ["sto_depo"] = new() { Key = "sto_depo", DisplayName = "Depo", Kind = ValueKind.Number, Source = FieldSource.ViewColumn, SqlExpression = "X.depo", ViewName = "V_DEPO" },
+            },
+        });
+
+        Assert.Equal(["sto_kod"], ConditionRows.Ignorable(fields).Select(f => f.Key));
     }
 }

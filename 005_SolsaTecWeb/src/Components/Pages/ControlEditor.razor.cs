@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
@@ -9,6 +10,7 @@ using SolsaTec.Infrastructure;
 using SolsaTec.Infrastructure.Entities;
 using SolsaTec.Infrastructure.Services;
 using SolsaTec.Mikro.Catalog;
+using SolsaTec.Web.Auth;
 using SolsaTec.Web.Components.Shared;
 using SolsaTec.Web.Licensing;
 using SolsaTec.Web.Models;
@@ -159,9 +161,12 @@ public class ControlEditor : ComponentBase
         b.AddAttribute(10, "class", "fs-toolbar-right");
         b.AddContent(11, Button("fs-btn", "Doğrula", ValidateAsync));
         b.AddContent(12, Button("fs-btn", "SQL betiği", ShowScriptAsync));
-        b.AddContent(13, Button("fs-btn primary", "Kaydet", SaveAsync));
-        if (Stored)
-            b.AddContent(14, Button("fs-btn", "Sil", DeleteAsync));
+        b.AddContent(13, ManagerOnly(w =>
+        {
+            w.AddContent(0, Button("fs-btn primary", "Kaydet", SaveAsync));
+            if (Stored)
+                w.AddContent(1, Button("fs-btn", "Sil", DeleteAsync));
+        }));
         b.AddContent(17, Button("fs-btn", "Listeye dön", () => { Nav.NavigateTo("/controls"); return Task.CompletedTask; }));
         b.CloseElement();
         b.CloseElement();
@@ -185,7 +190,7 @@ public class ControlEditor : ComponentBase
                 Rows(Scope, isUpdate: true)));
             for (var i = 0; i < Clauses.Count; i++)
                 b.AddContent(25, RenderClause(Clauses[i], i));
-            b.AddContent(26, Button("fs-btn", "Madde ekle", () => { Clauses.Add(new Clause()); return Task.CompletedTask; }));
+            b.AddContent(26, ManagerOnly(w => w.AddContent(0, Button("fs-btn", "Madde ekle", () => { Clauses.Add(new Clause()); return Task.CompletedTask; }))));
             b.AddContent(27, (RenderFragment)RenderUsers);
             b.AddContent(28, (RenderFragment)RenderIgnored);
         }
@@ -327,6 +332,15 @@ public class ControlEditor : ComponentBase
         b.CloseElement();
         b.AddContent(11, content);
         b.CloseElement();
+    };
+
+    // Yazma işlemleri, öbür sayfalardaki gibi yalnız yöneticiye gösterilir.
+    private static RenderFragment ManagerOnly(RenderFragment content) => b =>
+    {
+        b.OpenComponent<AuthorizeView>(0);
+        b.AddComponentParameter(1, "Roles", AppRoles.Manager);
+        b.AddComponentParameter(2, "ChildContent", (RenderFragment<AuthenticationState>)(_ => content));
+        b.CloseComponent();
     };
 
     private static RenderFragment Note(string text, string kind) => b =>
@@ -553,7 +567,7 @@ public class ControlEditor : ComponentBase
     {
         var dialog = await Dialog.ShowAsync<FieldPickerDialog>("", new DialogParameters<FieldPickerDialog>
         {
-            { d => d.Fields, Fields },
+            { d => d.Fields, ConditionRows.Ignorable(Fields) },
             { d => d.TableName, TableName ?? "" },
             { d => d.MultiSelect, true },
         }, new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true });
