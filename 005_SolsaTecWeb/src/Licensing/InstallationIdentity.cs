@@ -15,9 +15,9 @@ public sealed class InstallationIdentity(MikroConnectionProvider connections, IL
 {
     /// <summary>Vergi numarası, firma kaydında.</summary>
     private const string VknSql = """
-        SELECT TOP (1) LTRIM(RTRIM(fir_vdaire_no))
+        SELECT TOP (1) LTRIM(RTRIM(fir_FVergiNo))
         FROM dbo.FIRMALAR
-        WHERE LTRIM(RTRIM(ISNULL(fir_vdaire_no, N''))) <> N''
+        WHERE LTRIM(RTRIM(ISNULL(fir_FVergiNo, N''))) <> N''
         ORDER BY fir_sirano;
         """;
 
@@ -47,7 +47,7 @@ public sealed class InstallationIdentity(MikroConnectionProvider connections, IL
     {
         await using var connection = new SqlConnection(connections.For(MikroNaming.DatabaseName(companyCode)));
         return await connection.ExecuteScalarAsync<int>(new CommandDefinition(
-            "SELECT COUNT(*) FROM dbo.FIRMALAR WHERE LTRIM(RTRIM(fir_vdaire_no)) = @Vkn;",
+            "SELECT COUNT(*) FROM dbo.FIRMALAR WHERE LTRIM(RTRIM(fir_FVergiNo)) = @Vkn;",
             new { Vkn = vkn }, cancellationToken: ct)) > 0;
     }
 

@@ -84,15 +84,24 @@ public class UserAdminTests : IAsyncLifetime
         Assert.Equal((AppRoles.Admin, true), (row.Level, row.IsActive));
     }
 
+    private BunitContext PageContext()
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddMudServices();
+        ctx.Services.AddFallbackServiceProvider(_host.Services);
+        // Each scope the page opens gets its UserAdminService from a scope of the program's container.
+        ctx.Services.AddScoped(_ => _host.Services.CreateScope())
+            .AddScoped(sp => sp.GetRequiredService<IServiceScope>().ServiceProvider.GetRequiredService<UserAdminService>());
+        ctx.Render<MudPopoverProvider>(); // the form's MudSelect needs it
+        return ctx;
+    }
+
     [Fact]
     public async Task Page_lists_a_created_user_and_shows_a_refusal()
     {
         Assert.Null(await Service.CreateAsync("ayse", "Ayşe Yılmaz", null, AppRoles.User, true, "gizli"));
-        await using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddMudServices();
-        ctx.Services.AddFallbackServiceProvider(_host.Services);
-        ctx.Render<MudPopoverProvider>(); // the form's MudSelect needs it
+        await using var ctx = PageContext();
 
         var page = ctx.Render<UsersPage>();
         page.WaitForAssertion(() => Assert.Contains("Ayşe Yılmaz", page.Markup));
@@ -101,5 +110,28 @@ public class UserAdminTests : IAsyncLifetime
         page.FindAll("button").First(b => b.TextContent == "Düzenle").Click();
         page.FindAll("button").Single(b => b.TextContent == "Sil").Click();
         page.WaitForAssertion(() => Assert.Contains("Sistemdeki tek yönetici silinemez.", page.Find(".fs-note.bad").TextContent));
+    }
+
+    [Fact]
+    public async Task Page_updates_a_user_who_signed_in_after_the_page_last_saved_them()
+    {
+        Assert.Null(await Service.CreateAsync("ayse", "Ayşe Yılmaz", null, AppRoles.User, true, "gizli"));
+        await using var ctx = PageContext();
+        var page = ctx.Render<UsersPage>();
+        page.WaitForAssertion(() => Assert.Contains("Ayşe Yılmaz", page.Markup));
+        async Task SaveAyse()
+        {
+            await page.FindAll("button").Last(b => b.TextContent == "Düzenle").ClickAsync(new());
+            await page.FindAll("button").Single(b => b.TextContent == "Kaydet").ClickAsync(new());
+            Assert.Equal("Kullanıcı güncellendi.", page.Find(".fs-note").TextContent);
+        }
+        await SaveAyse();
+
+        using var client = _host.CreateClient(new() { AllowAutoRedirect = false });
+        var login = await client.PostAsync("/login", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["userName"] = "ayse", ["password"] = "gizli", ["returnUrl"] = "/" }));
+        Assert.Equal("/", login.Headers.Location!.OriginalString);
+
+        await SaveAyse();
     }
 }

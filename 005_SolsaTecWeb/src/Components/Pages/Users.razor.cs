@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using SolsaTec.Web.Auth;
 using SolsaTec.Web.Services;
@@ -13,6 +14,8 @@ namespace SolsaTec.Web.Components.Pages;
 public class Users : ComponentBase
 {
     [Inject] private UserAdminService UserAdmin { get; set; } = default!;
+    // Sayfa bağlantı boyunca açık kalır; her işlem kaydın son hâlini görmek için kendi kapsamında çalışır.
+    [Inject] private IServiceScopeFactory Scopes { get; set; } = default!;
     [Inject] private ClientClock Clock { get; set; } = default!;
 
     private IReadOnlyList<UserRow> Rows = [];
@@ -219,7 +222,8 @@ public class Users : ComponentBase
         Loading = true;
         try
         {
-            Rows = await UserAdmin.ListAsync();
+            await using var scope = Scopes.CreateAsyncScope();
+            Rows = await scope.ServiceProvider.GetRequiredService<UserAdminService>().ListAsync();
         }
         catch (Exception ex)
         {
@@ -243,25 +247,27 @@ public class Users : ComponentBase
         Password = null;
     }
 
-    private Task SaveAsync() => RunAsync(() => EditingId is { } id
-            ? UserAdmin.UpdateAsync(id, DisplayName, Email, Level, IsActive)
-            : UserAdmin.CreateAsync(UserName, DisplayName, Email, Level, IsActive, Password),
+    private Task SaveAsync() => RunAsync(admin => EditingId is { } id
+            ? admin.UpdateAsync(id, DisplayName, Email, Level, IsActive)
+            : admin.CreateAsync(UserName, DisplayName, Email, Level, IsActive, Password),
         EditingId is null ? "Kullanıcı oluşturuldu." : "Kullanıcı güncellendi.");
 
-    private Task SetPasswordAsync() => RunAsync(() => UserAdmin.SetPasswordAsync(EditingId!.Value, Password ?? ""),
+    private Task SetPasswordAsync() => RunAsync(admin => admin.SetPasswordAsync(EditingId!.Value, Password ?? ""),
         "Parola ayarlandı.", keepForm: true);
 
-    private Task DeleteAsync() => RunAsync(() => UserAdmin.DeleteAsync(EditingId!.Value), "Kullanıcı silindi.");
+    private Task DeleteAsync() => RunAsync(admin => admin.DeleteAsync(EditingId!.Value), "Kullanıcı silindi.");
 
     /// <summary>
     /// Servisin hata metnini gösterir ve formu açık bırakır; başarıda formu kapatıp listeyi yeniler.
     /// </summary>
-    private async Task RunAsync(Func<Task<string?>> action, string success, bool keepForm = false)
+    private async Task RunAsync(Func<UserAdminService, Task<string?>> action, string success, bool keepForm = false)
     {
         Busy = true;
         try
         {
-            var error = await action();
+            string? error;
+            await using (var scope = Scopes.CreateAsyncScope())
+                error = await action(scope.ServiceProvider.GetRequiredService<UserAdminService>());
             if (error != null)
             {
                 Show(error);
