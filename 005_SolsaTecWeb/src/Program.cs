@@ -120,9 +120,13 @@ public class Program
         // Migrations and seed before serving, then the licence check and expiry on a timer.
         builder.Services.AddHostedService<AppStartup>();
         builder.Services.AddSingleton<LocalAuthenticator>();
-        // Registered through the concrete singleton so IAuthenticator and LocalAuthenticator
-        // resolve to the same instance.
-        builder.Services.AddSingleton<IAuthenticator>(sp => sp.GetRequiredService<LocalAuthenticator>());
+        builder.Services.AddSingleton<LdapAuthenticator>();
+        // Registered through the concrete singletons so IAuthenticator and the one that Auth:Mode
+        // names resolve to the same instance.
+        builder.Services.AddSingleton<IAuthenticator>(sp =>
+            sp.GetRequiredService<IConfiguration>().GetValue("Auth:Mode", AuthMode.Local) == AuthMode.Ldap
+                ? sp.GetRequiredService<LdapAuthenticator>()
+                : sp.GetRequiredService<LocalAuthenticator>());
         // UpgradeService is a singleton but takes the scoped MikroCompanyService; resolved from
         // the root provider, that service lives as long as the app.
         builder.Services.AddSingleton<UpgradeService>(sp => new UpgradeService(

@@ -10,4 +10,11 @@ public sealed class LdapOptions
 
     /// <summary>Dizinde doğrulanan ama burada kaydı olmayan kullanıcı ilk girişte açılır.</summary>
     public bool AutoProvision { get; set; }
+
+    public string Server { get; set; } = "localhost";
+
+    public int Port { get; set; } = 389;
+
+    /// <summary>Kullanıcının bağlanma adı; {0} kullanıcı adıdır, ör. <c>uid={0},ou=people,dc=firma,dc=local</c> ya da <c>{0}@firma.local</c>.</summary>
+    public string BindNameFormat { get; set; } = "{0}";
 }

@@ -16,6 +16,9 @@ public sealed class WebHost : WebApplicationFactory<Program>
 {
     private readonly SqliteConnection _connection = new("DataSource=:memory:");
 
+    /// Settings over the program's own, applied when the host first starts.
+    public Dictionary<string, string> Settings { get; } = [];
+
     /// The schema is made by EnsureCreated and every migration is marked applied, since the
     /// SQL Server migration does not run on SQLite; the start then seeds as it does on SQL Server.
     public WebHost()
@@ -37,6 +40,8 @@ public sealed class WebHost : WebApplicationFactory<Program>
         builder.UseSetting("Mikro:UserId", "sa");
         builder.UseSetting("Mikro:ConnectTimeoutSeconds", "1");
         builder.UseSetting("License:ServerUrl", "http://127.0.0.1:1/");
+        foreach (var (key, value) in Settings)
+            builder.UseSetting(key, value);
         builder.ConfigureServices(services =>
         {
             foreach (var d in services.Where(d => d.ServiceType.IsGenericType
