@@ -14,13 +14,11 @@ namespace SolsaTec.Web.Auth;
 /// </summary>
 public sealed class LdapAuthenticator(IHttpContextAccessor http, IOptions<LdapOptions> options, ILogger<LdapAuthenticator> log) : IAuthenticator
 {
-    private const string WrongCredentials = "Kullanıcı adı ya da parola hatalı.";
-
     public async Task<AuthResult> AuthenticateAsync(string userName, string password, CancellationToken ct = default)
     {
         userName = userName.Trim();
         // A name with an empty password is an unauthenticated bind, which some directories accept.
-        if (userName.Length == 0 || password.Length == 0) return AuthResult.Fail(WrongCredentials);
+        if (userName.Length == 0 || password.Length == 0) return AuthResult.Fail(LocalAuthenticator.WrongCredentials);
 
         var ldap = options.Value;
         try
@@ -31,7 +29,7 @@ public sealed class LdapAuthenticator(IHttpContextAccessor http, IOptions<LdapOp
         }
         catch (LdapException ex) when (ex.ErrorCode == 49) // invalidCredentials
         {
-            return AuthResult.Fail(WrongCredentials);
+            return AuthResult.Fail(LocalAuthenticator.WrongCredentials);
         }
         catch (LdapException ex)
         {

@@ -9,7 +9,7 @@ namespace SolsaTec.Web.Auth;
 /// </summary>
 public sealed class LocalAuthenticator(IHttpContextAccessor http, ILogger<LocalAuthenticator> log) : IAuthenticator
 {
-    private const string WrongCredentials = "Kullanıcı adı ya da parola hatalı.";
+    internal const string WrongCredentials = "Kullanıcı adı ya da parola hatalı.";
 
     public async Task<AuthResult> AuthenticateAsync(string userName, string password, CancellationToken ct = default)
     {

@@ -112,6 +112,8 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
             ["sto_kod"] = new() { Key = "sto_kod", DisplayName = "Kod", Kind = ValueKind.Text, Source = FieldSource.Column, SqlExpression = "sto_kod" },
             ["sto_fiyat"] = new() { Key = "sto_fiyat", DisplayName = "Fiyat", Kind = ValueKind.Number, Source = FieldSource.Column, SqlExpression = "sto_fiyat" },
             ["sto_tarih"] = new() { Key = "sto_tarih", DisplayName = "Tarih", Kind = ValueKind.Date, Source = FieldSource.Column, SqlExpression = "sto_tarih" },
+            ["sto_bakiye"] = new() { Key = "sto_bakiye", DisplayName = "Bakiye", Kind = ValueKind.Number, Source = FieldSource.Computed, SqlExpression = "0" },
+            ["sto_depo"] = new() { Key = "sto_depo", DisplayName = "Depo", Kind = ValueKind.Number, Source = FieldSource.ViewColumn, SqlExpression = "X.depo", ViewName = "V_DEPO" },
         },
     });
 
@@ -193,19 +195,6 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
     }
 
     [Fact]
-    public void Only_the_tables_own_columns_are_offered_as_ignored_fields()
-    {
-        var fields = ConditionRows.Fields(new TableInfo
-        {
-            Name = "STOKLAR", DisplayName = "Stoklar", IdentityColumn = "sto_Guid",
-            Fields = new Dictionary<string, FieldInfo>
-            {
-                ["sto_kod"] = new() { Key = "sto_kod", DisplayName = "Kod", Kind = ValueKind.Text, Source = FieldSource.Column, SqlExpression = "sto_kod", Ordinal = 1 },
-                ["sto_bakiye"] = new() { Key = "sto_bakiye", DisplayName = "Bakiye", Kind = ValueKind.Number, Source = FieldSource.Computed, SqlExpression = "0" },
-                ["sto_depo"] = new() { Key = "sto_depo", DisplayName = "Depo", Kind = ValueKind.Number, Source = FieldSource.ViewColumn, SqlExpression = "X.depo", ViewName = "V_DEPO" },
-            },
-        });
-
-        Assert.Equal(["sto_kod"], ConditionRows.Ignorable(fields).Select(f => f.Key));
-    }
+    public void Only_the_tables_own_columns_are_offered_as_ignored_fields() =>
+        Assert.Equal(["sto_kod", "sto_fiyat", "sto_tarih"], ConditionRows.Ignorable(Fields).Select(f => f.Key));
 }
