@@ -159,9 +159,10 @@ public static class FieldValueParser
         [
             "yyyy-MM-dd", "yyyy-MM-ddTHH:mm", "yyyy-MM-ddTHH:mm:ss",
             "dd.MM.yyyy", "dd.MM.yyyy HH:mm",
+            "d.M.yyyy", "d/M/yyyy", "d.M.yyyy HH:mm", "d/M/yyyy HH:mm",
         ];
-        // Exact formats are tried first so that "05.03.2024" is always read as day.month; only
-        // text matching none of them falls through to the general parse.
+        // Exact formats are tried first so that "05.03.2024" and "05/03/2024" are always read as
+        // day.month; only text matching none of them falls through to the general parse.
         if (DateTime.TryParseExact(value, formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
             return ParsedValue.Success(date);
 

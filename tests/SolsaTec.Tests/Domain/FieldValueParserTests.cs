@@ -16,6 +16,8 @@ public class FieldValueParserTests
     [InlineData("1.500,23", ValueKind.Number, "1500.23")]
     [InlineData("-1.234.567", ValueKind.Number, "-1234567")]
     [InlineData("05.03.2024", ValueKind.Date, "2024-03-05T00:00")]
+    [InlineData("05/03/2024", ValueKind.Date, "2024-03-05T00:00")]
+    [InlineData("5.3.2024 14:30", ValueKind.Date, "2024-03-05T14:30")]
     [InlineData("2024-03-05T14:30:15", ValueKind.Date, "2024-03-05T14:30")]
     [InlineData("Evet", ValueKind.Boolean, "True")]
     [InlineData("HAYIR", ValueKind.Boolean, "False")]
