@@ -305,9 +305,11 @@ public sealed class ControlRuleService
             }
 
             // Pasifleşen kuralın derlenmiş satırları da durur; tetik yalnızca CompiledRules.IsActive'e bakar.
+            // Local also holds the rows this check has just added and not yet saved.
             var clauseIds = rule.Clauses.Select(c => c.Id).ToList();
             if (!rule.IsActive)
-                foreach (var compiled in await db.CompiledRules.Where(c => clauseIds.Contains(c.Id)).ToListAsync(ct))
+                foreach (var compiled in (await db.CompiledRules.Where(c => clauseIds.Contains(c.Id)).ToListAsync(ct))
+                             .Concat(db.CompiledRules.Local.Where(c => clauseIds.Contains(c.Id))))
                     compiled.IsActive = false;
         }
         await db.SaveChangesAsync(ct);

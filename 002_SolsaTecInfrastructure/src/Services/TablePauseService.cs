@@ -60,13 +60,15 @@ public sealed class TablePauseService
         // ExecuteUpdate: client-evaluation yok, tek UPDATE statement.
         var dbName = MikroNaming.DatabaseName(companyCode);
         // ExecuteUpdateAsync sends its UPDATE at once, outside SaveChangesAsync, so the rule flags
-        // change before the pause row is added or removed. Rules are matched by the company's
-        // database name, not the company code.
+        // change before the pause row is added or removed; one transaction commits both or neither.
+        // Rules are matched by the company's database name, not the company code.
+        await using var transaction = await db.Database.BeginTransactionAsync(ct);
         await db.CompiledRules
             .Where(c => c.DatabaseName == dbName && c.TableName == tableName)
             .ExecuteUpdateAsync(u => u.SetProperty(c => c.TablePaused, paused), ct);
 
         await db.SaveChangesAsync(ct);
+        await transaction.CommitAsync(ct);
         return true;
     }
 
