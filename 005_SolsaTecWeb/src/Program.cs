@@ -127,12 +127,12 @@ public class Program
             sp.GetRequiredService<IConfiguration>().GetValue("Auth:Mode", AuthMode.Local) == AuthMode.Ldap
                 ? sp.GetRequiredService<LdapAuthenticator>()
                 : sp.GetRequiredService<LocalAuthenticator>());
-        // UpgradeService is a singleton but takes the scoped MikroCompanyService; resolved from
-        // the root provider, that service lives as long as the app.
+        // UpgradeService is a singleton, so it gets its own MikroCompanyService over the singleton
+        // connection provider instead of the scoped one, which the root provider must not hand out.
         builder.Services.AddSingleton<UpgradeService>(sp => new UpgradeService(
             sp.GetRequiredService<IDbContextFactory<AppDbContext>>(),
             sp.GetRequiredService<MikroConnectionProvider>(),
-            sp.GetRequiredService<MikroCompanyService>(),
+            new MikroCompanyService(sp.GetRequiredService<MikroConnectionProvider>()),
             sp.GetRequiredService<Microsoft.Extensions.Options.IOptions<MikroOptions>>(),
             appDatabase,
             sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UpgradeService>>()));

@@ -195,6 +195,28 @@ public class ControlEditorTests(WebHost host) : IClassFixture<WebHost>, IAsyncLi
     }
 
     [Fact]
+    public void A_typed_list_is_checked_value_by_value_and_a_coded_field_picks_several_values()
+    {
+        var coded = new FieldOption
+        {
+            Key = "sto_cins", Name = "Cins", TipAdi = "liste", Alan = Fields[0].Alan with { Key = "sto_cins" },
+            CodeList = [new("0", "Ticari"), new("1", "Hammadde")],
+        };
+        EditorRow prices = new() { FieldKey = "sto_fiyat", Operator = CompareOperator.InList, List = "10, 20, 30" };
+        EditorRow kinds = new() { FieldKey = "sto_cins", Operator = CompareOperator.InList, List = "0, 1" };
+        _bunit.Render<MudPopoverProvider>();
+
+        var list = _bunit.Render<ConditionRowEditor>(p => p.Add(c => c.Row, prices).Add(c => c.Fields, Fields));
+        Assert.Empty(list.FindAll(".mud-input-error"));
+        prices.List = "10, on";
+        list.Render();
+        Assert.NotEmpty(list.FindAll(".mud-input-error"));
+
+        var select = _bunit.Render<ConditionRowEditor>(p => p.Add(c => c.Row, kinds).Add(c => c.Fields, [.. Fields, coded]));
+        Assert.Equal("0, 1", select.Find(".fs-cond-value input").GetAttribute("value"));
+    }
+
+    [Fact]
     public void Only_the_tables_own_columns_are_offered_as_ignored_fields() =>
         Assert.Equal(["sto_kod", "sto_fiyat", "sto_tarih"], ConditionRows.Ignorable(Fields).Select(f => f.Key));
 }

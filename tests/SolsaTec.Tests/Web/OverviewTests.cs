@@ -112,6 +112,16 @@ public class OverviewTests(WebHost host) : IClassFixture<WebHost>
     }
 
     [Fact]
+    public async Task Upgrade_inspection_runs_under_the_development_scope_checks()
+    {
+        using var development = new WebHost { Settings = { ["environment"] = "Development" } };
+
+        var plan = await development.Services.GetRequiredService<UpgradeService>().InspectAsync();
+
+        Assert.Null(plan.Error);
+    }
+
+    [Fact]
     public async Task Trigger_check_reports_an_unreachable_pair_as_failed()
     {
         await Store(Rule("T1", "STOKLAR", true, ValidationState.Validated));

@@ -48,6 +48,8 @@ public class CompanyView : ComponentBase
     private IReadOnlyDictionary<string, string> Labels = new Dictionary<string, string>();
     private bool Loading = true;
     private bool Busy;
+    /// <summary>Counts started loads, so only the latest one writes its result.</summary>
+    private int Loads;
 
     /// <summary>
     /// Sequence numbers are fixed per call site, not per output. Loops reuse the same numbers for
@@ -424,6 +426,7 @@ public class CompanyView : ComponentBase
 
     private async Task LoadAsync()
     {
+        var load = ++Loads;
         Loading = true;
         try
         {
@@ -436,12 +439,13 @@ public class CompanyView : ComponentBase
             // differing only in case are distinct and a lookup must match case exactly.
             Labels = Companies.ToDictionary(v => v.Code, v => v.Label, StringComparer.Ordinal);
             // If this throws, Loading is still cleared by finally but Data keeps the previous
-            // company's values.
-            Data = await Overview.ReadAsync(Code);
+            // company's values. A load overtaken by a newer one drops its result.
+            var data = await Overview.ReadAsync(Code);
+            if (load == Loads) Data = data;
         }
         finally
         {
-            Loading = false;
+            if (load == Loads) Loading = false;
         }
     }
 

@@ -35,6 +35,8 @@ public class Violations : ComponentBase
     private string Donem = "ay";
     private string Search = "";
     private bool Loading = true;
+    /// <summary>Counts started loads, so only the latest one writes its rows.</summary>
+    private int Loads;
 
     [SupplyParameterFromQuery(Name = "company")]
     public string? CompanyFilter { get; set; }
@@ -344,11 +346,12 @@ public class Violations : ComponentBase
         => (text ?? "").Contains(needle, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Loading is reset in finally so the progress bar goes away even when the violation read
-    /// throws; a failing company or user lookup only degrades labels.
+    /// Loading is reset in finally by the latest load so the progress bar goes away even when the
+    /// violation read throws; a failing company or user lookup only degrades labels.
     /// </summary>
     private async Task LoadAsync()
     {
+        var load = ++Loads;
         Loading = true;
         try
         {
@@ -383,11 +386,11 @@ public class Violations : ComponentBase
             // The period limit is applied by the service, so changing Donem needs a reload, while
             // Period and Search only filter the at most 200 rows already held in Records.
             var rows = await ViolationLog.ReadAsync(SelectedCompany, onlyErrors: false, take: 200, since: DonemBaslangici);
-            Records = rows.ToList();
+            if (load == Loads) Records = rows.ToList();
         }
         finally
         {
-            Loading = false;
+            if (load == Loads) Loading = false;
         }
     }
 
@@ -446,10 +449,10 @@ public class Violations : ComponentBase
     private string DonemAdi => Donemler.First(d => d.Deger == Donem).Ad;
 
     /// <summary>
-    /// Falls back to the raw code when the catalog lacks it, which also covers a failed catalog
-    /// load.
+    /// Empty when the catalog lacks the code, which also covers a failed catalog load; the code
+    /// itself is shown beside it.
     /// </summary>
-    private string Label(string companyCode) => Labels.GetValueOrDefault(companyCode, companyCode);
+    private string Label(string companyCode) => Labels.GetValueOrDefault(companyCode, "");
 
     /// <summary>
     /// Null UserNo shows a dash; a number missing from the user map shows as "Kullanıcı n".

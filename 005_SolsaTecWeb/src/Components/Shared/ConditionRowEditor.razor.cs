@@ -135,7 +135,7 @@ public class ConditionRowEditor : ComponentBase
                 builder.AddComponentParameter(52, "Variant", Variant.Outlined);
                 builder.AddComponentParameter(53, "Immediate", true);
                 builder.AddComponentParameter(54, "Placeholder", "virgülle ayırın");
-                builder.AddComponentParameter(55, "Error", Error(Row.List) != null);
+                builder.AddComponentParameter(55, "Error", MultiSelect.Any(v => Error(v) != null));
                 builder.CloseComponent();
             }
         }
