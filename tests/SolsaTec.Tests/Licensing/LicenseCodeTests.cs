@@ -33,7 +33,7 @@ public class LicenseCodeTests
     public void Refuses_with_the_reason()
     {
         var code = LicenseCode.Generate();
-        var wrongCheck = code[..^1] + LicenseCode.Alphabet[(LicenseCode.Alphabet.IndexOf(code[^1]) + 1) % 32];
+        var wrongCheck = code[..^1] + LicenseCode.Alphabet[(LicenseCode.Alphabet.IndexOf(code[^1]) + 1) % LicenseCode.Alphabet.Length];
 
         Assert.Equal(CodeError.ChecksumMismatch, Reason(wrongCheck));
         Assert.Equal(CodeError.Empty, Reason(" \t"));
