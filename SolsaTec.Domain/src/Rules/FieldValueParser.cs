@@ -35,7 +35,7 @@ public static class FieldValueParser
     {
         // Length-style values ignore the field's own kind and bounds: they must be whole numbers
         // from 0 to int.MaxValue, so "3,5" or "-1" is refused even on a text field.
-        if (numeric) return ParseNumber(text, "Karakter sayısı", integer: true, min: 0, max: 2147483647);
+        if (numeric) return ParseNumber(text, "Karakter sayısı", integer: true, min: 0, max: int.MaxValue);
 
         // Only this overload applies the field's IsInteger, MinValue and MaxValue; the ValueKind
         // overload below parses numbers with no integer rule and no bounds.
@@ -53,7 +53,7 @@ public static class FieldValueParser
     /// <summary>Bir türe göre ayrıştırır. <paramref name="numeric"/>, uzunluk gibi sayısal yardımcı alanlar içindir.</summary>
     public static ParsedValue Parse(string? text, ValueKind kind, bool numeric = false)
     {
-        if (numeric) return ParseNumber(text, "Karakter sayısı", integer: true, min: 0, max: 2147483647);
+        if (numeric) return ParseNumber(text, "Karakter sayısı", integer: true, min: 0, max: int.MaxValue);
 
         return kind switch
         {
