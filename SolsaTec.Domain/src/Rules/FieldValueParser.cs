@@ -91,13 +91,12 @@ public static class FieldValueParser
         if (!TurkishNumberStyle.IsMatch(value))
             return ParsedValue.Fail($"{what} olmalı — \"{value}\" okunamadı. Ondalık için virgül kullanın: 1500,23 ya da 1.500,23");
 
-        var culture = CultureInfo.InvariantCulture;
         // Dots are thousands separators and the comma is the decimal mark, so "1.500,23" becomes
         // "1500.23" before the invariant-culture parse.
         var canonical = value.Replace(".", "").Replace(',', '.');
         // TryParse can still fail after the regex passes, for example when the digits exceed
         // decimal's range.
-        if (!decimal.TryParse(canonical, NumberStyles.Number, culture, out var number))
+        if (!decimal.TryParse(canonical, NumberStyles.Number, CultureInfo.InvariantCulture, out var number))
             return ParsedValue.Fail($"{what} olmalı — \"{value}\" bir sayı değil.");
 
         // For integer fields "12,0" passes, because 12.0 equals its truncation; only a nonzero
