@@ -67,8 +67,8 @@ public sealed class ControlRuleService
         var results = new List<ClauseResult>();
         foreach (var clause in candidate.Clauses.OrderBy(c => c.SortOrder))
         {
-            var r = await service.ValidateOnlyAsync(ToDefinition(candidate, clause), ct);
-            results.Add(new ClauseResult(clause.Id, clause.SortOrder, r.Success, r.Error, r.Validation?.ElapsedMs));
+            var result = await service.ValidateOnlyAsync(ToDefinition(candidate, clause), ct);
+            results.Add(new ClauseResult(clause.Id, clause.SortOrder, result.Success, result.Error, result.Validation?.ElapsedMs));
         }
         return results;
     }
