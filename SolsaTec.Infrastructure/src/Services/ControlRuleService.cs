@@ -237,10 +237,10 @@ public sealed class ControlRuleService
                    ?? throw new InvalidOperationException("Kural bulunamadı.");
         rule.IsActive = isActive;
         rule.UpdatedAt = DateTime.UtcNow;
-        var clauses = rule.Clauses.Select(c => c.Id).ToList();
+        var clauseIds = rule.Clauses.Select(c => c.Id).ToList();
         // ExecuteUpdateAsync writes compiled rows directly and does not wait for SaveChangesAsync.
         // The rule's own IsActive is saved afterwards.
-        await db.CompiledRules.Where(c => clauses.Contains(c.Id))
+        await db.CompiledRules.Where(c => clauseIds.Contains(c.Id))
             .ExecuteUpdateAsync(u => u.SetProperty(c => c.IsActive, isActive), ct);
         await db.SaveChangesAsync(ct);
     }
@@ -251,10 +251,10 @@ public sealed class ControlRuleService
         var rule = await db.ControlRules.Include(r => r.Clauses).FirstOrDefaultAsync(r => r.Id == ruleId, ct);
         if (rule is not null)
         {
-            var clauses = rule.Clauses.Select(c => c.Id).ToList();
+            var clauseIds = rule.Clauses.Select(c => c.Id).ToList();
             // ExecuteDeleteAsync runs at once in the database, apart from SaveChangesAsync. The
             // clause ids are collected before the rule is removed.
-            await db.CompiledRules.Where(c => clauses.Contains(c.Id)).ExecuteDeleteAsync(ct);
+            await db.CompiledRules.Where(c => clauseIds.Contains(c.Id)).ExecuteDeleteAsync(ct);
             db.ControlRules.Remove(rule);
             await db.SaveChangesAsync(ct);
         }
