@@ -40,7 +40,7 @@ public sealed class MikroDeployer(string connectionString, string appDatabase, b
         var def = await c.ExecuteScalarAsync<string?>(new CommandDefinition(sql, new { Tablo = "dbo." + tableName, Trigger = MikroSchema.TriggerName(tableName) }, cancellationToken: ct));
         // The stamps are read from comment lines inside the trigger body. A trigger with no stamp
         // gets a null version and is never current.
-        return def is null ? Describe(tableName, false, null, null) : Describe(tableName, true, Stamp(def, "-- quanolor-version:"), Stamp(def, "-- quanolor-db:"));
+        return def is null ? Describe(tableName, false, null, null) : Describe(tableName, true, Stamp(def, TriggerTemplate.VersionMarker), Stamp(def, TriggerTemplate.DatabaseMarker));
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public sealed class MikroDeployer(string connectionString, string appDatabase, b
         const string sql = "SELECT OBJECT_NAME(t.parent_id) AS TableName, m.definition AS Definition\nFROM sys.triggers t\nJOIN sys.sql_modules m ON m.object_id = t.object_id\nWHERE t.name LIKE 'Quanolor[_]Trg[_]%' AND t.parent_id > 0\nORDER BY OBJECT_NAME(t.parent_id);";
         var rows = await c.QueryAsync<(string TableName, string Definition)>(new CommandDefinition(sql, cancellationToken: ct));
         var states = new List<TriggerState>();
-        states.AddRange(rows.Select(r => Describe(r.TableName, true, Stamp(r.Definition, "-- quanolor-version:"), Stamp(r.Definition, "-- quanolor-db:"))));
+        states.AddRange(rows.Select(r => Describe(r.TableName, true, Stamp(r.Definition, TriggerTemplate.VersionMarker), Stamp(r.Definition, TriggerTemplate.DatabaseMarker))));
         return states;
     }
 
