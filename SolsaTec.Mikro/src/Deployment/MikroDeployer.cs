@@ -117,9 +117,9 @@ public sealed class MikroDeployer(string connectionString, string appDatabase, b
         // trimmed.
         var start = definition.IndexOf(marker, StringComparison.Ordinal);
         if (start < 0) return null;
-        var end = start + marker.Length;
-        var end2 = definition.IndexOfAny(['\r', '\n'], end);
-        if (end2 < 0) end2 = definition.Length;
-        return definition[end..end2].Trim();
+        var valueStart = start + marker.Length;
+        var lineEnd = definition.IndexOfAny(['\r', '\n'], valueStart);
+        if (lineEnd < 0) lineEnd = definition.Length;
+        return definition[valueStart..lineEnd].Trim();
     }
 }
