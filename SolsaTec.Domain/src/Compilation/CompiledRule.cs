@@ -1,13 +1,12 @@
 namespace SolsaTec.Domain.Compilation;
 
 /// <summary>
-/// A rule after compiling its EL expressions into one-row-per-violation SQL — the fast path for fallback-free rules
-/// (every rule on the original attribute data). Row sets that follow a relationship join pre-resolved
-/// <c>rule_mjf_cost</c> extension views.
+/// A rule after compiling its condition trees into T-SQL that the table's trigger runs over the changed rows.
+/// Fields that follow a relationship are read through pre-resolved extension views.
 /// </summary>
 public sealed record CompiledRule
 {
-    /// <summary>SQL predicate that is true when a mjf cost violates the rule — the finding query's WHERE clause.</summary>
+    /// <summary>SQL predicate that is true when a changed row violates the rule — the trigger query's WHERE clause.</summary>
     public required string ViolationPredicate { get; init; }
 
     /// <summary>SQL expression producing the violation message.</summary>
@@ -19,18 +18,18 @@ public sealed record CompiledRule
     /// <summary>SQL fragment — analogous to <see cref="ViolationPredicate"/> — joining pre-resolved extension views.</summary>
     public string? ExtensionJoin { get; init; }
 
-    /// <summary>SQL expression producing the snapshot's record label, or null when the rule has no record-key signal.</summary>
+    /// <summary>SQL expression producing the violation's record label, or null when the table has no label expression.</summary>
     public string? RecordLabelExpression { get; init; }
 
-    /// <summary>Field keys the expressions reference — recorded on each snapshot's provenance.</summary>
+    /// <summary>Field keys the expressions reference, in ordinal order.</summary>
     public required IReadOnlyList<string> UsedFieldKeys { get; init; }
 
-    /// <summary>SQL expression that builds the snapshot's changed-key → value-before JSON from the violation row's own columns.</summary>
+    /// <summary>SQL expression that writes the referenced fields' values of the violating row as "Name=value" text.</summary>
     public string? ValueSnapshotExpression { get; init; }
 
-    /// <summary>SQL boolean predicate — true when the coster recorded the violation (<c>UserModification = 1</c>).</summary>
+    /// <summary>SQL boolean predicate on <c>@UserNo</c> — true when the rule applies to the user making the change; null for every user.</summary>
     public string? UserScopePredicate { get; init; }
 
-    /// <summary>SQL boolean predicate: false for an auto-update gluing <c>Cost</c> refresh (see <c>MeaningfulChangeClassifier</c> case 3b).</summary>
+    /// <summary>SQL boolean predicate on <c>@UpdatedColumns</c>: false for an update that changes only ignored or noise fields.</summary>
     public string? MeaningfulChangePredicate { get; init; }
 }
