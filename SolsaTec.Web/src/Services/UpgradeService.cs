@@ -14,20 +14,20 @@ namespace SolsaTec.Web.Services;
 /// </summary>
 public sealed class UpgradeService
 {
-    private readonly IDbContextFactory<AppDbContext> rp;
-    private readonly MikroConnectionProvider rq;
-    private readonly MikroCompanyService rr;
-    private readonly IOptions<MikroOptions> rs;
-    private readonly string rt;
-    private readonly ILogger<UpgradeService> ru;
+    private readonly IDbContextFactory<AppDbContext> _dbFactory;
+    private readonly MikroConnectionProvider _connections;
+    private readonly MikroCompanyService _companies;
+    private readonly IOptions<MikroOptions> _options;
+    private readonly string _appDatabase;
+    private readonly ILogger<UpgradeService> _logger;
 
     public UpgradeService(IDbContextFactory<AppDbContext> dbFactory, MikroConnectionProvider connections,
         MikroCompanyService companies, IOptions<MikroOptions> options, string appDatabase, ILogger<UpgradeService> logger)
     {
-        rp = dbFactory; rq = connections; rr = companies; rs = options; rt = appDatabase; ru = logger;
+        _dbFactory = dbFactory; _connections = connections; _companies = companies; _options = options; _appDatabase = appDatabase; _logger = logger;
     }
 
-    bool RequireSession => rs.Value.RequireMikroSession;
+    bool RequireSession => _options.Value.RequireMikroSession;
 
     /// <summary>Çalışan uygulamanın sürümü.</summary>
     public static string AppVersion => System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "—";
@@ -37,7 +37,7 @@ public sealed class UpgradeService
         int applied; List<string> pending;
         try
         {
-            await using var db = await rp.CreateDbContextAsync(ct);
+            await using var db = await _dbFactory.CreateDbContextAsync(ct);
             applied = (await db.Database.GetAppliedMigrationsAsync(ct)).Count();
             pending = (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
         }
@@ -47,7 +47,7 @@ public sealed class UpgradeService
         foreach (var (code, name, tables) in await TargetsAsync(ct))
             try
             {
-                var deployer = new MikroDeployer(rq.For(MikroNaming.DatabaseName(code)), rt, RequireSession);
+                var deployer = new MikroDeployer(_connections.For(MikroNaming.DatabaseName(code)), _appDatabase, RequireSession);
                 var triggers = await deployer.ListTriggersAsync(ct);
                 var existing = triggers.Select(t => t.TableName).ToHashSet(System.StringComparer.Ordinal);
                 // Each rule table gets a line marked with whether its trigger exists. Triggers on
@@ -75,7 +75,7 @@ public sealed class UpgradeService
         // 1) Uygulama veritabanı migration'ları (varsa).
         try
         {
-            await using var db = await rp.CreateDbContextAsync(ct);
+            await using var db = await _dbFactory.CreateDbContextAsync(ct);
             var pending = (await db.Database.GetPendingMigrationsAsync(ct)).ToList();
             if (pending.Count > 0)
             {
@@ -83,7 +83,7 @@ public sealed class UpgradeService
                 // The count is taken from the list read before MigrateAsync, because after
                 // migrating the pending list would be empty.
                 migration = pending.Count;
-                ru.LogInformation("{Sayi} migration uygulandı.", migration);
+                _logger.LogInformation("{Sayi} migration uygulandı.", migration);
             }
         }
         catch (System.Exception ex) { return new UpgradeOutcome(0, 0, 0, new[] { "Uygulama veritabanı: " + ex.Message }); }
@@ -92,7 +92,7 @@ public sealed class UpgradeService
         foreach (var (code, _, tables) in await TargetsAsync(ct))
             try
             {
-                var deployer = new MikroDeployer(rq.For(MikroNaming.DatabaseName(code)), rt, RequireSession);
+                var deployer = new MikroDeployer(_connections.For(MikroNaming.DatabaseName(code)), _appDatabase, RequireSession);
 
                 // Ana ve yan görünümler her zaman yeniden basılır: kaynak koddaki alias/join düzeltmeleri ancak
                 // böyle uygulanır.
@@ -100,7 +100,7 @@ public sealed class UpgradeService
                 {
                     await deployer.DeployExtensionViewAsync(definition, ct);
                     view++;
-                    ru.LogInformation("Görünüm basıldı: {Sirket} · {Gorunum}", code, definition.Name);
+                    _logger.LogInformation("Görünüm basıldı: {Sirket} · {Gorunum}", code, definition.Name);
                 }
 
                 // The rule tables are merged with the tables that already have triggers, so
@@ -111,10 +111,10 @@ public sealed class UpgradeService
                 {
                     await deployer.DeployTriggerAsync(table, ct);
                     trigger++;
-                    ru.LogInformation("Tetikleyici basıldı: {Sirket} · {Tablo}", code, table);
+                    _logger.LogInformation("Tetikleyici basıldı: {Sirket} · {Tablo}", code, table);
                 }
             }
-            catch (System.Exception ex) { errors.Add(code + ": " + ex.Message); ru.LogError(ex, "Yükseltme başarısız: {Sirket}", code); }
+            catch (System.Exception ex) { errors.Add(code + ": " + ex.Message); _logger.LogError(ex, "Yükseltme başarısız: {Sirket}", code); }
 
         return new UpgradeOutcome(migration, trigger, view, errors);
     }
@@ -122,7 +122,7 @@ public sealed class UpgradeService
     /// <summary>Tüm şirketlerin (katalogdan okunabilenler ve kuralı olanlar) hangi kurallı tablolara sahip olduğunu çıkarır.</summary>
     private async System.Threading.Tasks.Task<List<(string code, string name, HashSet<string> tables)>> TargetsAsync(CancellationToken ct)
     {
-        await using var db = await rp.CreateDbContextAsync(ct);
+        await using var db = await _dbFactory.CreateDbContextAsync(ct);
         // Pairs are made distinct in the database before grouping, so each company's table set is
         // built from unique code and table pairs.
         var byCompany = (await db.ControlRules.Select(r => new { r.CompanyCode, r.TableName }).Distinct().ToListAsync(ct))
@@ -130,7 +130,7 @@ public sealed class UpgradeService
             .ToDictionary(g => g.Key, g => g.Select(x => x.TableName).ToHashSet(System.StringComparer.Ordinal), System.StringComparer.Ordinal);
 
         List<(string Code, string Name)> all;
-        try { all = (await rr.ListAsync(ct)).Select(c => (c.Code, c.Name)).ToList(); }
+        try { all = (await _companies.ListAsync(ct)).Select(c => (c.Code, c.Name)).ToList(); }
         catch { all = byCompany.Keys.Select(k => (k, "")).ToList(); /* katalog okunamıyorsa yalnız kuralı olanlar */ }
 
         // Companies that have rules but are missing from the catalog are still added with an empty
