@@ -17,7 +17,7 @@ namespace SolsaTec.Web.Services;
 public static class SeedData
 {
     /// <summary>Varsayılan yönetici adı; hash verilmemişse parola olarak da kullanılır.</summary>
-    private const string FallbackPassword = "admin";
+    private const string DefaultAdminName = "admin";
 
     /// <summary>
     /// Idempotent: existing roles are kept and an existing admin account stops the method early.
@@ -37,7 +37,7 @@ public static class SeedData
         var users = services.GetRequiredService<UserManager<AppUser>>();
 
         // Yönetici hesabı zaten varsa dokunulmaz.
-        var adminName = FallbackPassword;
+        var adminName = DefaultAdminName;
         var hash = config["Identity:InitialAdmin:PasswordHash"];
         // If the admin exists nothing is changed, including its password, even when the configured
         // hash differs.
@@ -58,10 +58,10 @@ public static class SeedData
             // Hash verilmemiş: LDAP modunda parolasız, değilse varsayılan parolayla.
             var useLdap = string.Equals(config["Auth:Mode"], "Ldap", StringComparison.OrdinalIgnoreCase);
             // In LDAP mode the account is created without a local password.
-            create = useLdap ? await users.CreateAsync(admin) : await users.CreateAsync(admin, FallbackPassword);
+            create = useLdap ? await users.CreateAsync(admin) : await users.CreateAsync(admin, DefaultAdminName);
             if (!useLdap) logger.LogWarning("Yönetici hesabı VARSAYILAN parolayla açıldı ({Kullanici}/{Parola}). " +
                                             "Yapılandırmada {Anahtar} yok — kurulumdan geçmemiş bir ortam. Üretimde bu duruma düşülmemeli.",
-                                            adminName, FallbackPassword, "Identity:InitialAdmin:PasswordHash");
+                                            adminName, DefaultAdminName, "Identity:InitialAdmin:PasswordHash");
         }
 
         // A failed creation stops startup with Identity's error descriptions joined by commas.
