@@ -71,7 +71,7 @@ public static class SeedData
 
         // Roles are assigned only after creation, so both "Admin" and "Manager" must be among the
         // roles made above.
-        await users.AddToRolesAsync(admin, ["Admin", "Manager"]);
+        await users.AddToRolesAsync(admin, [AppRoles.Admin, AppRoles.Manager]);
         logger.LogInformation("Yönetici hesabı oluşturuldu: {Kullanici}", adminName);
     }
 }
