@@ -31,7 +31,7 @@ public class Violations : ComponentBase
     private IReadOnlyList<MikroCompany> Companies = [];
     private IReadOnlyDictionary<int, string> MikroUsers = new Dictionary<int, string>();
     private IReadOnlyDictionary<string, string> Labels = new Dictionary<string, string>();
-    private string Period = "hepsi";
+    private string StatusTab = "hepsi";
     private string Donem = "ay";
     private string Search = "";
     private bool Loading = true;
@@ -78,8 +78,8 @@ public class Violations : ComponentBase
             builder.AddAttribute(20, "type", "button");
             // Both parts are concatenated, so an unselected, non-warning tab gets a single space
             // as its class.
-            builder.AddAttribute(21, "class", (Period == deger ? "on" : null) + " " + (uyar ? "warn" : null));
-            builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PeriodSelected(deger)));
+            builder.AddAttribute(21, "class", (StatusTab == deger ? "on" : null) + " " + (uyar ? "warn" : null));
+            builder.AddAttribute(22, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => StatusTabSelected(deger)));
             builder.AddContent(23, ad);
             builder.OpenElement(24, "span");
             builder.AddAttribute(25, "class", "say");
@@ -314,9 +314,9 @@ public class Violations : ComponentBase
         {
             IEnumerable<ViolationEntry> rows = Records;
 
-            // Period is the status tab, not a time range; "hepsi" or any other value falls through
+            // StatusTab is not a time range; "hepsi" or any other value falls through
             // and keeps every row.
-            switch (Period)
+            switch (StatusTab)
             {
                 case "engel": rows = rows.Where(k => k.Row.Error is null); break;
                 case "hata": rows = rows.Where(k => k.Row.Error is not null); break;
@@ -384,7 +384,7 @@ public class Violations : ComponentBase
             }
 
             // The period limit is applied by the service, so changing Donem needs a reload, while
-            // Period and Search only filter the at most 200 rows already held in Records.
+            // StatusTab and Search only filter the at most 200 rows already held in Records.
             var rows = await ViolationLog.ReadAsync(SelectedCompany, onlyErrors: false, take: 200, since: DonemBaslangici);
             if (load == Loads) Records = rows.ToList();
         }
@@ -429,7 +429,7 @@ public class Violations : ComponentBase
     /// An empty tab value falls back to "hepsi"; only the client-side filter changes, so no reload
     /// happens.
     /// </summary>
-    private void PeriodSelected(string deger) => Period = string.IsNullOrEmpty(deger) ? "hepsi" : deger;
+    private void StatusTabSelected(string deger) => StatusTab = string.IsNullOrEmpty(deger) ? "hepsi" : deger;
 
     /// <summary>
     /// Counts come from the whole loaded Records, not from Filtered, so they stay fixed while
