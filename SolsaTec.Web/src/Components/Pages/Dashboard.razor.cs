@@ -258,7 +258,7 @@ public class Dashboard : ComponentBase
                     builder.AddAttribute(110, "class", "fs-attn");
                     // foreach gives each iteration its own item, so every button navigates to its
                     // own rule id.
-                    builder.AddAttribute(111, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ControlUrl(item.RuleId)));
+                    builder.AddAttribute(111, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenControl(item.RuleId)));
                     builder.OpenElement(112, "span");
                     builder.AddAttribute(113, "class", "fs-vs " + (broken ? "bad" : "wait"));
                     builder.AddContent(114, broken ? "Hatalı" : "Bekliyor");
@@ -540,7 +540,7 @@ public class Dashboard : ComponentBase
             StateHasChanged();
     }
 
-    private void ControlUrl(Guid id) => Nav.NavigateTo($"/controls/{id}");
+    private void OpenControl(Guid id) => Nav.NavigateTo($"/controls/{id}");
 
     /// <summary>
     /// Escaping keeps a code that contains a slash, a space or another reserved character inside a
