@@ -323,9 +323,9 @@ public class TemplatePickerDialog : ComponentBase
     /// </summary>
     void SelectAll(string table)
     {
-        var keys = ControlTemplateCatalog.All.Where(t => t.Table == table && Selectable(t)).ToList();
-        var allOn = keys.All(t => Selected.Contains(t.Key));
-        foreach (var t in keys)
+        var templates = ControlTemplateCatalog.All.Where(t => t.Table == table && Selectable(t)).ToList();
+        var allOn = templates.All(t => Selected.Contains(t.Key));
+        foreach (var t in templates)
             if (allOn) Selected.Remove(t.Key); else Selected.Add(t.Key);
     }
 
