@@ -391,7 +391,7 @@ public class ConditionRowEditor : ComponentBase
 
         // The field's own definition drives the parse. With NumericValue set, the text is checked
         // as a number rather than in the field's type.
-        var once = FieldValueParser.Parse(text, Selected.Alan, Info.NumericValue);
-        return once.Ok ? null : once.Error;
+        var parsed = FieldValueParser.Parse(text, Selected.Alan, Info.NumericValue);
+        return parsed.Ok ? null : parsed.Error;
     }
 }
