@@ -635,12 +635,12 @@ public class Controls : ComponentBase
 
     private async Task OpenTemplatesAsync()
     {
-        var ac = new DialogParameters<Components.Shared.TemplatePickerDialog>
+        var parameters = new DialogParameters<Components.Shared.TemplatePickerDialog>
         {
             { d => d.Companies, Companies },
             { d => d.InitialCompany, SelectedCompany },
         };
-        var dialog = await Dialog.ShowAsync<Components.Shared.TemplatePickerDialog>("", ac,
+        var dialog = await Dialog.ShowAsync<Components.Shared.TemplatePickerDialog>("", parameters,
             new DialogOptions { MaxWidth = MaxWidth.Large, FullWidth = true, CloseOnEscapeKey = true });
         var sonuc = await dialog.Result;
         // Reloads only when the dialog returns a positive int count. Cancel, zero or any other

@@ -272,13 +272,13 @@ public class ConditionRowEditor : ComponentBase
 
     private async Task PickField()
     {
-        var secimden = new DialogParameters<FieldPickerDialog>
+        var parameters = new DialogParameters<FieldPickerDialog>
         {
             { x => x.Fields, Fields },
             { x => x.TableName, TableName },
             { x => x.MultiSelect, false },   // tek alan
         };
-        var reference = await Dialog.ShowAsync<FieldPickerDialog>("", secimden, new DialogOptions
+        var reference = await Dialog.ShowAsync<FieldPickerDialog>("", parameters, new DialogOptions
         {
             MaxWidth = MaxWidth.Large, FullWidth = true,
         });
