@@ -170,7 +170,7 @@ public class ConditionRowEditor : ComponentBase
                 builder.OpenComponent<MudDatePicker>(68);
                 builder.AddComponentParameter(69, "Date", AsDate(Row.Value1));
                 builder.AddComponentParameter(70, "DateChanged",
-                    EventCallback.Factory.Create<DateTime?>(this, (Func<DateTime?, Task>)(d => Value1Changed(AsText(d)))));
+                    EventCallback.Factory.Create<DateTime?>(this, d => Value1Changed(AsText(d))));
                 builder.AddComponentParameter(71, "Editable", true);
                 builder.AddComponentParameter(72, "DateFormat", "dd.MM.yyyy");
                 builder.AddComponentParameter(73, "Placeholder", "gg.aa.yyyy");
@@ -202,7 +202,7 @@ public class ConditionRowEditor : ComponentBase
                     builder.OpenComponent<MudDatePicker>(88);
                     builder.AddComponentParameter(89, "Date", AsDate(Row.Value2));
                     builder.AddComponentParameter(90, "DateChanged",
-                        EventCallback.Factory.Create<DateTime?>(this, (Func<DateTime?, Task>)(d => Value2Changed(AsText(d)))));
+                        EventCallback.Factory.Create<DateTime?>(this, d => Value2Changed(AsText(d))));
                     builder.AddComponentParameter(91, "Editable", true);
                     builder.AddComponentParameter(92, "DateFormat", "dd.MM.yyyy");
                     builder.AddComponentParameter(93, "Placeholder", "gg.aa.yyyy");
