@@ -106,7 +106,7 @@ public class Controls : ComponentBase
 
         builder.OpenElement(20, "div");
         builder.AddAttribute(21, "class", "fs-searchbox");
-        builder.AddMarkupContent(22, "<svg width=\"14\" height=\"14\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"var(--mjf-icon)\" stroke-width=\"2.2\" stroke-linecap=\"round\"><circle cx=\"11\" cy=\"11\" r=\"7\"></circle><path d=\"M20 20l-3.5-3.5\"></path></svg> ");
+        builder.AddMarkupContent(22, "<svg width=\"14\" height=\"14\" viewBox=\"0 0 24 24\" fill=\"none\" stroke=\"var(--quanolor-icon)\" stroke-width=\"2.2\" stroke-linecap=\"round\"><circle cx=\"11\" cy=\"11\" r=\"7\"></circle><path d=\"M20 20l-3.5-3.5\"></path></svg> ");
         builder.OpenElement(23, "input");
         builder.AddAttribute(24, "placeholder", "Kontrol veya tablo ara");
         builder.AddAttribute(25, "value", BindConverter.FormatValue(Search));
